@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using Mk.Common;
+using Mk.Common.Server;
+using UnityEngine;
+using UnityEngine.UI;
+
+// GveGameController - the first object of the program: the overlay canvas, the launch screen, main-thread
+// actions and the Back key
+public class GveGameController : MonoBehaviour
+{
+    private static readonly MkLog log = new MkLog(typeof(GveGameController));
+
+    private static GveGameController gameController;
+    private static readonly List<MkLogin.MkUnityQueuedAction> queuedActions = new List<MkLogin.MkUnityQueuedAction>();
+
+    private readonly List<Func<bool>> backHandlers = new List<Func<bool>>();
+    private GameObject panelLaunch;
+
+    public Canvas TopCanvas { get; private set; }
+    public GveUI_Dialog.Context DialogContext { get; private set; }
+
+    public long UnityTimeMs
+    {
+        get { return (long)Math.Round(Time.timeAsDouble * 1000); }
+    }
+
+    /// <summary>
+    /// Null until the controller has started.
+    /// </summary>
+    public static GveGameController GetGameController()
+    {
+        return gameController;
+    }
+
+    /// <summary>
+    /// A new instance of the view UI/path.
+    /// </summary>
+    public static GameObject GetUIInstance(string path)
+    {
+        GameObject prefab = Resources.Load<GameObject>("UI/" + path);
+        if (prefab == null)
+        {
+            throw new ArgumentException("GetUIInstance no view " + path);
+        }
+        return Instantiate(prefab);
+    }
+
+    /// <summary>
+    /// Runs the action on the main thread at the next frame, after those queued before it.
+    /// </summary>
+    public static void QueueUnityMainThreadActionStatic(MkLogin.MkUnityQueuedAction action)
+    {
+        lock (queuedActions)
+        {
+            queuedActions.Add(action);
+        }
+    }
+
+    /// <summary>
+    /// Back goes to the newest handler first, then to older ones until one returns true.
+    /// </summary>
+    public void OnBackHandlerAdd(Func<bool> onBack)
+    {
+        backHandlers.Add(onBack);
+    }
+
+    public void OnBackHandlerRemove(Func<bool> onBack)
+    {
+        backHandlers.Remove(onBack);
+    }
+
+    void Start()
+    {
+        gameController = this;
+
+        GameObject canvasObject = new GameObject("Canvas");
+        TopCanvas = canvasObject.AddComponent<Canvas>();
+        canvasObject.AddComponent<GraphicRaycaster>();
+        DialogContext = new GveUI_Dialog.Context(TopCanvas);
+
+        ShowLaunchScreen();
+    }
+
+    private void ShowLaunchScreen()
+    {
+        panelLaunch = GetUIInstance("Panel/PanelLaunch");
+        panelLaunch.transform.SetParent(TopCanvas.transform, false);
+    }
+
+    void Update()
+    {
+        List<MkLogin.MkUnityQueuedAction> actions;
+        lock (queuedActions)
+        {
+            actions = new List<MkLogin.MkUnityQueuedAction>(queuedActions);
+            queuedActions.Clear();
+        }
+        foreach (MkLogin.MkUnityQueuedAction action in actions)
+        {
+            action();
+        }
+
+        if (Input.GetKeyDown(KeyCode.Escape))
+        {
+            for (int i = backHandlers.Count - 1; i >= 0; i--)
+            {
+                if (backHandlers[i]())
+                {
+                    break;
+                }
+            }
+        }
+    }
+}

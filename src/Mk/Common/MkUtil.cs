@@ -1,0 +1,14 @@
+using System;
+using UnityEngine;
+
+namespace Mk.Common
+{
+    public static class MkUtil
+    {
+        /// <summary>Milliseconds since the program started.</summary>
+        public static long TimeElapsedMs
+        {
+            get { return (long)Math.Round(Time.realtimeSinceStartupAsDouble * 1000); }
+        }
+    }
+}

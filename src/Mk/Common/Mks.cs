@@ -1,0 +1,9 @@
+namespace Mk.Common
+{
+    /// <summary>The UI strings.</summary>
+    public static class Mks
+    {
+        public static readonly MkUIString OK = new MkUIString("OK");
+        public static readonly MkUIString Cancel = new MkUIString("Cancel");
+    }
+}

@@ -1,0 +1,42 @@
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Starts the program as the example host does, on a new scene.</summary>
+public abstract class Host
+{
+    protected readonly GveGameController Controller;
+
+    protected Host()
+    {
+        StandIn.Reset();
+        Controller = new GameObject("GameController").AddComponent<GveGameController>();
+        Frames(2);
+    }
+
+    protected static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++) StandIn.RunFrame();
+    }
+
+    protected static GameObject Find(string name) => StandIn.Find(name);
+
+    protected static void Click(string name)
+    {
+        GameObject target = StandIn.Find(name);
+        Assert.NotNull(target);
+        Vector2 c = StandIn.Center(target);
+        StandIn.SetMouse(c.x, c.y);
+        StandIn.SetMouseButton(true);
+        StandIn.RunFrame();
+        StandIn.SetMouseButton(false);
+        StandIn.RunFrame();
+    }
+
+    protected static void Back()
+    {
+        StandIn.PressEscape();
+        StandIn.RunFrame();
+    }
+}
