@@ -917,4 +917,222 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
     {
         sweepSelectImage.SetActive(false);
     }
+
+    private GameObject panelCombat;
+    private GameObject panelMarkers;
+    private float GlobalCameraZoom;
+    private float IndicatorGlobalZoom;
+    private float VerticalFOVMeters;
+    private float GlobalHitTestTouchErrorRadius;
+
+    /// <summary>
+    /// Hides the aim of the targeting UI, e.g. while the pointer is over the UI.
+    /// </summary>
+    private bool TargetingHideUI
+    {
+        set { uiTargeting.IsHidden = value; }
+    }
+
+    /// <summary>
+    /// Loads the match views on a canvas of their own under the dialogs: team select with the unit chooser
+    /// and the slot buttons, the combat UI (hidden until the characters are ready) and the hint dialog.
+    /// </summary>
+    void InitCombatUI()
+    {
+        GameObject canvasObject = new GameObject("CanvasScreenCombat");
+        CanvasScreenCombat = canvasObject.AddComponent<Canvas>();
+        CanvasScreenCombat.sortingOrder = -1;
+        canvasObject.AddComponent<GraphicRaycaster>();
+        GameObject panel = GveGameController.GetUIInstance("Panel/PanelMatch");
+        panel.transform.SetParent(canvasObject.transform, false);
+
+        TextMatchStatus = GveUtil.FindComponent<Text>(panel, "TextMatchStatus");
+        PanelSelectCountdown = GveUtil.FindChild(panel, "PanelSelectCountdown");
+        selectTextCountdown = GveUtil.FindComponent<Text>(panel, "TextCountdown");
+        unitChooser = GveUtil.FindComponent<GveUI_UnitChooser>(panel, "UnitChooser");
+        unitChooser.Init(MkGame.AllUnits, IsUnitAvailable, SetUnitListSelection);
+        PanelUnlock = GveUtil.FindComponent<GveUI_PanelUnlock>(panel, "PanelUnlock");
+        PanelUnlock.gameObject.SetActive(false);
+        selectButtonLockIn = GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panel, "TextButtonLockIn"), OnClickLockIn, null);
+        selectButtonLockIn.IsEnabled = false;
+
+        uiTargeting = GveUtil.FindComponent<GveUI_Targeting>(panel, "Targeting");
+        uiTargeting.Init(CanvasScreenCombat);
+        unitButtonsPanel = GveUtil.FindChild(panel, "PanelUnitButtons");
+        UnitTeamSelectionHandler teamSelectionHandler = new UnitTeamSelectionHandler(this);
+        float buttonWidth = ((RectTransform)unitButtonsPanel.transform).rect.width / NUnitsPerTeam;
+        for (int i = 0; i < NUnitsPerTeam; i++)
+        {
+            GameObject button = GveGameController.GetUIInstance("Panel/ButtonUnit");
+            button.name = "ButtonUnit" + i;
+            button.transform.SetParent(unitButtonsPanel.transform, false);
+            ((RectTransform)button.transform).SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, i * buttonWidth + 5, buttonWidth - 10);
+            unitButtons.Add(GveUI_UnitButton.InitInstance(button, teamSelectionHandler, uiTargeting));
+        }
+
+        panelCombat = GveUtil.FindChild(panel, "PanelCombat");
+        panelCombat.SetActive(false);
+        panelMarkers = GveUtil.FindChild(panel, "PanelMarkers");
+        panelCombatButtons = GveUtil.FindChild(panel, "PanelCombatButtons");
+        miniMap = GveUtil.FindComponent<GveUI_MiniMap>(panel, "MiniMap");
+        stashInventory = GveUtil.FindComponent<GveUI_Stash>(panel, "PanelStash");
+        panelDeadEnemies = GveUtil.FindChild(panel, "PanelDeadEnemies");
+        deadEnemyButtons = new List<GveUI_ButtonDeadUnit>();
+        sweepSelectImage = GveUtil.FindChild(panel, "SweepSelectImage");
+        sweepSelectImage.SetActive(false);
+        unitStatDialog = GveUtil.FindComponent<GveUI_PanelCharacter>(panel, "PanelStats");
+        unitStatDialog.Show(GveUI_PanelCharacter.Mode.UnitList);
+        buttonCloseStatDialog = GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panel, "TextButtonCloseStats"),
+            delegate { ShowStatsPanel(GveUI_PanelCharacter.Mode.UnitList); }, null);
+        uiArrow = GveUtil.FindComponent<GveUI_Arrow>(panel, "Arrow");
+        uiArrow.gameObject.SetActive(false);
+        panelOpponentInfo = GveUtil.FindChild(panel, "PanelOpponentInfo");
+        panelOpponentInfo.SetActive(false);
+        opponentImageLeagueIcon = GveUtil.FindComponent<Image>(panel, "ImageLeagueIcon");
+        opponentTextName = GveUtil.FindComponent<Text>(panel, "TextOpponentName");
+        networkConnectionMonitor = GveUtil.FindComponent<GveUI_Network>(panel, "PanelNetwork");
+        panelAnnounce = GveUtil.FindComponent<GveUI_Announce>(panel, "PanelAnnounce");
+        panelVictoryDefeat = GveUtil.FindComponent<GveUI_VictoryDefeat>(panel, "PanelVictoryDefeat");
+        panelVictoryDefeat.gameObject.SetActive(false);
+        activityButtonHandler = new ActivityButtonHandler(this);
+
+        if (GveGameController.DbgShowDbgStrings)
+        {
+            GameObject dbgClock = GveGameController.GetUIInstance("Panel/PanelDbgClock");
+            dbgClock.transform.SetParent(canvasObject.transform, false);
+            dbgClockSync = dbgClock.GetComponent<GveUI_DbgClock>();
+        }
+
+        dialogContext = new GveUI_Dialog.Context(CanvasScreenCombat);
+        dialogHint = GveUI_DialogHint.Create(dialogContext);
+        SoundManagerGame = new GveSoundManager();
+    }
+
+    private void OnClickLockIn()
+    {
+        OnThisClientTeamSelectionDone();
+        CheckAllClientsTeamSelectDone();
+    }
+
+    void InitTrackCamera(int clientNumber)
+    {
+        GveCamera.GveCameraPinchZoom.SetMasterZoom(InitialPinchZoomLevel);
+        trackCamera = new GveCamera(battleZone.GetTeamStartPositions(clientNumber)[0].transform.position);
+    }
+
+    GveCamera GetTrackCamera()
+    {
+        return trackCamera;
+    }
+
+    /// <summary>
+    /// Shows the ability buttons of the selection: one unit shows all its abilities, several show up to
+    /// MaxNAbilitiesPerUnitMultiSelect each, at a smaller scale.
+    /// </summary>
+    void SetSelectedUnits(List<GveCharacter> units)
+    {
+        selectedUnits.Clear();
+        selectedUnits.AddRange(units);
+        bool isMulti = selectedUnits.Count > 1;
+        int nShown = 0;
+        foreach (GveCharacter unit in thisTeamUnits)
+        {
+            int nUnitShown = 0;
+            foreach (GveUI_AttackButton button in abilityButtons)
+            {
+                bool isShown = button.Character == unit && selectedUnits.Contains(unit) && (!isMulti || nUnitShown < MaxNAbilitiesPerUnitMultiSelect);
+                button.gameObject.SetActive(isShown);
+                if (isShown)
+                {
+                    nUnitShown++;
+                    RectTransform rt = (RectTransform)button.transform;
+                    float scale = isMulti ? ScaleMultiSelectAbilityButtons : 1f;
+                    rt.localScale = new Vector3(scale, scale, 1);
+                    rt.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, nShown % 3 * 145 * scale, 140);
+                    rt.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, nShown / 3 * 75 * scale, 70);
+                    nShown++;
+                }
+            }
+        }
+        foreach (GveUI_UnitButton button in unitButtons)
+        {
+            button.IsSelected = selectedUnits.Contains(button.Character);
+        }
+    }
+
+    /// <summary>
+    /// The live units whose screen position is inside the rect of the two corners.
+    /// </summary>
+    List<GveCharacter> FindUnitsInRect(List<GveCharacter> units, Vector2 corner0, Vector2 corner1)
+    {
+        Vector2 min = Vector2.Min(corner0, corner1);
+        Vector2 max = Vector2.Max(corner0, corner1);
+        Rect rect = new Rect(min, max - min);
+        List<GveCharacter> result = new List<GveCharacter>();
+        foreach (GveCharacter unit in units)
+        {
+            Vector3 screen = Camera.main.WorldToScreenPoint(unit.transform.position);
+            if (unit.IsAlive && screen.z > 0 && rect.Contains(new Vector2(screen.x, screen.y)))
+            {
+                result.Add(unit);
+            }
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// The live unit on the layers under the screen position, the mouse when null.
+    /// </summary>
+    GveCharacter RayCastUnits(int layerMask, Vector2? screenPosition)
+    {
+        Ray ray = Camera.main.ScreenPointToRay(screenPosition ?? (Vector2)Input.mousePosition);
+        RaycastHit hit;
+        if (Physics.Raycast(ray, out hit, float.PositiveInfinity, layerMask))
+        {
+            GveCharacter unit = hit.collider.GetComponent<GveCharacter>();
+            if (unit != null && unit.IsAlive)
+            {
+                return unit;
+            }
+        }
+        return null;
+    }
+
+    GveUI_AttackButton FindActivityButton(GveCharacter character, MkAttack attack)
+    {
+        return abilityButtons.Find(button => button.Character == character && button.Attack == attack);
+    }
+
+    MkVector2 GetGridPosition(GveCharacter character)
+    {
+        return AStar.WorldToGrid(character.transform.position);
+    }
+
+    GveCharacter DbgFindClosestEnemy(GveCharacter character)
+    {
+        GveCharacter closest = null;
+        foreach (GveCharacter enemy in enemyTeamUnits)
+        {
+            if (enemy.IsAlive && (closest == null || (enemy.transform.position - character.transform.position).sqrMagnitude < (closest.transform.position - character.transform.position).sqrMagnitude))
+            {
+                closest = enemy;
+            }
+        }
+        return closest;
+    }
+
+    /// <summary>
+    /// A click on a targetable unit's button casts the aimed ability at that unit.
+    /// </summary>
+    void UIDoTargetingUnitButtonClick(GveUI_UnitButton unitButton)
+    {
+        TriggerAbility(targetingAttackButton, unitButton.Character.Character, GetGridPosition(unitButton.Character));
+        UITargetingEnd();
+    }
+
+    void ShowStatsPanel(GveUI_PanelCharacter.Mode mode)
+    {
+        unitStatDialog.Show(mode);
+        currentUIMode = mode == GveUI_PanelCharacter.Mode.UnitStats ? UIMode.StatsPanelOpen : UIMode.Idle;
+    }
 }

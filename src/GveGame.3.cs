@@ -473,4 +473,40 @@ public partial class GveGame : IMkAIGameState {
         // The arrow is hidden even when no marker existed.
         this.uiArrow.gameObject.SetActive(false);
     }
+
+    /*********************** TEAM SELECT ***********************/
+
+    /// <summary>
+    /// The unit chosen in the list; a unit this user may not use shows the unlock panel.
+    /// </summary>
+    private void SetUnitListSelection(IMkUnitStats unit) {
+        CurrentUnitListSelection = unit;
+        unitChooser.SetUnitListSelection(unit);
+        PanelUnlock.gameObject.SetActive(!IsUnitAvailable(unit));
+    }
+
+    /// <summary>
+    /// The team is read back from the slots; the lock-in is enabled once every slot holds a unit.
+    /// </summary>
+    private void RefreshTeamSelection() {
+        CurrentSelectedTeamUnits.Clear();
+        foreach (var button in unitButtons) {
+            if (button.UnitPreview != null) {
+                CurrentSelectedTeamUnits.Add(button.UnitPreview);
+            }
+        }
+        selectButtonLockIn.IsEnabled = CurrentSelectedTeamUnits.Count == NUnitsPerTeam;
+    }
+
+    private bool IsTutorialDisableUnitSelect => false;
+
+    private bool IsTutorialDisableLongPress => false;
+
+    private bool IsTutorialDisableAbilityTrigger => false;
+
+    private void UpdateHintsAndTutorial(long tRender) {
+        if (!GameInfo.IsTutorial) {
+            return;
+        }
+    }
 }

@@ -334,7 +334,7 @@ public partial class GveGame : IMkAIGameState {
 
 	private GveUI_Targeting uiTargeting;
 
-	private UIMode _currentUIMode = UIMode.normal;
+	private UIMode _currentUIMode = UIMode.Idle;
 
 
 
@@ -436,6 +436,8 @@ public partial class GveGame : IMkAIGameState {
 	private GveUI_TargetSpinner tutorialUITargetIndicator;
 
 	private GveUI_Arrow uiArrow;
+
+	private GameObject IndicatorParent;
 
 	private bool baseBoostHintShown= false;
 
@@ -738,5 +740,137 @@ public partial class GveGame : IMkAIGameState {
 		foreach (GveCharacter unit in allUnits) {
 			unit.UpdateFOW(tRender);
 		}
+	}
+
+	/// <summary>
+	/// Removes the match from the scene: its UI with the hint dialog and its back handler, the characters,
+	/// the indicators and the camera.
+	/// </summary>
+	private void Destroy() {
+		dialogHint.SendMessage("OnClose");
+		foreach (GveCharacter unit in allUnits) {
+			UnityEngine.Object.Destroy(unit.gameObject);
+		}
+		UnityEngine.Object.Destroy(IndicatorParent);
+		UnityEngine.Object.Destroy(trackCamera.UnityCamera.gameObject);
+		UnityEngine.Object.Destroy(CanvasScreenCombat.gameObject);
+	}
+
+	/// <summary>
+	/// Ends this client's team select once; a team still short is filled at random from the units it may
+	/// use, and the team goes to the game core.
+	/// </summary>
+	private void OnThisClientTeamSelectionDone() {
+		if (isThisClientTeamSelectDone) {
+			return;
+		}
+		isThisClientTeamSelectDone= true;
+		List<MkCharacter> available= MkGame.AllUnits.Where(u => !CurrentSelectedTeamUnits.Contains(u) && IsUnitAvailable(u)).ToList();
+		CurrentSelectedTeamUnits.AddRange(PickRandomTeam(available,NUnitsPerTeam - CurrentSelectedTeamUnits.Count));
+		for (int i= 0; i < unitButtons.Count; i++) {
+			unitButtons[i].SetUnitPreview(i < CurrentSelectedTeamUnits.Count ? CurrentSelectedTeamUnits[i] : null);
+		}
+		IsThisClientTeamPlacementDone= true;
+		selectTextCountdown= null;
+		PanelSelectCountdown.transform.parent.gameObject.SetActive(false);
+		game.SetTeam(MyClientNumber,CurrentSelectedTeamUnits);
+	}
+
+	/// <summary>
+	/// Against the AI, its team is picked here; the core starts the match once every team is set.
+	/// </summary>
+	private void CheckAllClientsTeamSelectDone() {
+		if (vsAi) {
+			game.SetTeam(1 - MyClientNumber,PickRandomTeam(MkGame.AllUnits,NUnitsPerTeam).ToList<IMkUnitStats>());
+		}
+	}
+
+	private bool IsUnitAvailable(IMkUnitStats unit) {
+		return MkUtil.IsOwned(unit) || MkUtil.IsFree(unit,GameInfo.TGameStart);
+	}
+
+	private void ExecuteAddUnit(MkGameAction2AddUnit action) {
+		bool isThisTeam= action.Team == MyClientNumber;
+		GveCharacter unit= GveCharacter.Create(action,isThisTeam);
+		idToCharacter[action.UnitId]= unit;
+		allUnits.Add(unit);
+		if (isThisTeam) {
+			thisTeamUnits.Add(unit);
+		} else {
+			enemyTeamUnits.Add(unit);
+			deadEnemyButtons.Add(GveUI_ButtonDeadUnit.Create(unit,panelDeadEnemies.transform,deadEnemyButtons.Count));
+		}
+		unitMarkers.Add(GveUI_UnitMarkerWorld.Create(unit,CanvasScreenCombat,panelMarkers.transform));
+		if (allUnits.Count == NPlayers * NUnitsPerTeam) {
+			OnCharactersReady();
+		}
+	}
+
+	/// <summary>
+	/// Every unit is on the map: the unit buttons turn to the combat handler, the ability buttons are made
+	/// and the combat UI shows.
+	/// </summary>
+	private void OnCharactersReady() {
+		unitButtonCombatHandler= new UnitButtonCombatHandler(this,unitButtons);
+		for (int i= 0; i < unitButtons.Count; i++) {
+			unitButtons[i].SetCharacter(thisTeamUnits[i],unitButtonCombatHandler);
+		}
+		abilityButtons= new List<GveUI_AttackButton>();
+		List<MkAttack> attacks= new List<MkAttack>();
+		foreach (GveCharacter unit in thisTeamUnits) {
+			attacks.Clear();
+			unit.GetAbilities(attacks);
+			foreach (MkAttack attack in attacks) {
+				GameObject button= GveGameController.GetUIInstance("Panel/ButtonAbility");
+				button.name= "ButtonAbility" + attack.Name;
+				button.transform.SetParent(panelCombatButtons.transform,false);
+				abilityButtons.Add(GveUI_AttackButton.InitInstance(button,unit,attack,activityButtonHandler));
+			}
+		}
+		activityButtonHandler.Set(abilityButtons);
+		miniMap.Init(allUnits,thisTeamUnits);
+		panelCombat.SetActive(true);
+		GetTrackCamera().UnityCamera.cullingMask= -1;
+		CharactersAreReady= true;
+		SetSelectedUnits(new List<GveCharacter>(thisTeamUnits));
+	}
+
+	private void ExecuteUnitSnapshot(MkGameAction2UnitSnapshot action) {
+		GveCharacter unit= IdToCharacter(action.UnitId);
+		unit.SetSnapshot(action);
+		foreach (GveUI_ButtonDeadUnit button in deadEnemyButtons) {
+			button.gameObject.SetActive(button.Character.IsDead);
+		}
+	}
+
+	private void ExecuteEffectStart(MkGameAction2EffectStart action) {
+		GveEffect.Start(action);
+	}
+
+	private void ExecuteEffectEnd(MkGameAction2EffectEnd action) {
+		GveEffect.End(action);
+	}
+
+	private void ExecuteEffectPlay(MkGameAction2EffectPlay action) {
+		GveEffect.Play(action);
+	}
+
+	private void ExecuteTeamInfo(MkGameAction2TeamInfo action) {
+		if (action.Team == MyClientNumber) {
+			stashInventory.NDrops= action.NDropsStashed;
+		}
+	}
+
+	private void ExecuteDrops(MkGameAction2Drops action) {
+		GveDrop.Show(action);
+	}
+
+	/// <summary>
+	/// The victory or defeat panel shows; its button ends the match.
+	/// </summary>
+	private void ExecuteVictory(MkGameAction2Victory action) {
+		TeamThatWon= game.Battle.Teams[action.WinningTeam];
+		log.Info("ExecuteVictory team ",action.WinningTeam," this team won ",TeamThatWon == myTeam);
+		panelVictoryDefeat.Show(TeamThatWon == myTeam,EndMultiplayerGame);
 	}
 }

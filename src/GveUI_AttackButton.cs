@@ -1,0 +1,30 @@
+using Mk.Common;
+using Mk.Common.Gamecore;
+using UnityEngine;
+using UnityEngine.UI;
+
+// GveUI_AttackButton - the button of one ability of one unit
+public class GveUI_AttackButton : GveUI_ImageButton
+{
+    private Text text;
+
+    public GveCharacter Character { get; private set; }
+    public MkAttack Attack { get; private set; }
+
+    public static GveUI_AttackButton InitInstance(GameObject gameObject, GveCharacter character, MkAttack attack, ButtonHandler handler)
+    {
+        GveUI_AttackButton button = gameObject.AddComponent<GveUI_AttackButton>();
+        button.Init(handler);
+        button.Character = character;
+        button.Attack = attack;
+        button.text = gameObject.GetComponentInChildren<Text>();
+        return button;
+    }
+
+    public void UpdateRefreshUI(long tRender)
+    {
+        bool isReady = Character.IsAlive && Character.GetAbilitySnapshot(Attack).IsReady(tRender);
+        text.text = Attack.Name + (Character.IsAbilityLockedForCast(Attack) ? " ..." : isReady ? "" : " (wait)");
+        IsEnabled = isReady;
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+// GveUI_PanelUnlock - tells that the chosen unit is locked
+public class GveUI_PanelUnlock : MonoBehaviour
+{
+}
