@@ -10,6 +10,10 @@ public static class Program
 
     public static int Main(string[] args)
     {
+        for (int i = 0; i + 1 < args.Length; i++)
+        {
+            if (args[i] == "--data") Application.persistentDataPath = args[i + 1];
+        }
         new GameObject("GameController").AddComponent<GveGameController>();
         StandIn.RunFrame();
         string line;

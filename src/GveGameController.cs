@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Mk.Common;
 using Mk.Common.Server;
 using UnityEngine;
@@ -10,12 +11,19 @@ using UnityEngine.UI;
 public class GveGameController : MonoBehaviour
 {
     private static readonly MkLog log = new MkLog(typeof(GveGameController));
+    private const long CloudImageMs = 3000;
 
     private static GveGameController gameController;
     private static readonly List<MkLogin.MkUnityQueuedAction> queuedActions = new List<MkLogin.MkUnityQueuedAction>();
 
     private readonly List<Func<bool>> backHandlers = new List<Func<bool>>();
     private GameObject panelLaunch;
+    private Image imageCloud;
+    private GveUI_CloudSync cloudSync;
+    private long nextCloudImageMs;
+
+    /// <summary>The folder of the cloud content's images.</summary>
+    public string CloudFolder = Path.Combine(Application.persistentDataPath, "Cloud");
 
     public Canvas TopCanvas { get; private set; }
     public GveUI_Dialog.Context DialogContext { get; private set; }
@@ -78,6 +86,7 @@ public class GveGameController : MonoBehaviour
         TopCanvas = canvasObject.AddComponent<Canvas>();
         canvasObject.AddComponent<GraphicRaycaster>();
         DialogContext = new GveUI_Dialog.Context(TopCanvas);
+        cloudSync = new GveUI_CloudSync(new MkCloudContent(CloudFolder));
 
         ShowLaunchScreen();
     }
@@ -86,6 +95,7 @@ public class GveGameController : MonoBehaviour
     {
         panelLaunch = GetUIInstance("Panel/PanelLaunch");
         panelLaunch.transform.SetParent(TopCanvas.transform, false);
+        imageCloud = GveUtil.FindChildComponent<Image>(panelLaunch, "ImageCloud");
     }
 
     void Update()
@@ -99,6 +109,13 @@ public class GveGameController : MonoBehaviour
         foreach (MkLogin.MkUnityQueuedAction action in actions)
         {
             action();
+        }
+
+        if (panelLaunch != null && panelLaunch.activeInHierarchy && MkUtil.TimeElapsedMs >= nextCloudImageMs)
+        {
+            nextCloudImageMs = MkUtil.TimeElapsedMs + CloudImageMs;
+            imageCloud.sprite = cloudSync.GetNextSprite();
+            imageCloud.enabled = imageCloud.sprite != null;
         }
 
         if (Input.GetKeyDown(KeyCode.Escape))

@@ -7,6 +7,7 @@ namespace UnityEngine
 {
     public class Sprite : Object
     {
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
 
     public class Graphic : Behaviour
