@@ -20,9 +20,11 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
+    /// <summary>Texts let the pointer through to what is under them, as the views' labels are set up.</summary>
     public class Text : Graphic
     {
         public string text = "";
+        public Text() { raycastTarget = false; }
     }
 
     public class Image : Graphic
