@@ -73,6 +73,7 @@ public class GveGameController : MonoBehaviour
     void Start()
     {
         gameController = this;
+        MkLogin.SignIn();
 
         GameObject canvasObject = new GameObject("Canvas");
         TopCanvas = canvasObject.AddComponent<Canvas>();

@@ -61,6 +61,25 @@ public class GveUI_Dialog : MonoBehaviour
 
         private readonly Vector3[] tmpWorldCorners = new Vector3[4];
         private readonly Vector2[] tmpScreenCorners = new Vector2[4];
+
+        /// <summary>
+        /// The target's corners (bottom-left, top-left, top-right, bottom-right) and rect in the top
+        /// canvas's units from its bottom-left, and that rect clipped to the canvas.
+        /// </summary>
+        public void OverlayRectTransformCornersToCanvasLocal(RectTransform target, Vector2[] corners, out Rect clipped, out Rect rect)
+        {
+            // An overlay canvas's world space is the screen in pixels.
+            target.GetWorldCorners(tmpWorldCorners);
+            for (int i = 0; i < 4; i++)
+            {
+                tmpScreenCorners[i] = tmpWorldCorners[i];
+                corners[i] = tmpScreenCorners[i] / TopCanvas.scaleFactor;
+            }
+            rect = new Rect(corners[0], corners[2] - corners[0]);
+            Vector2 min = Vector2.Max(corners[0], Vector2.zero);
+            Vector2 max = Vector2.Max(Vector2.Min(corners[2], TopCanvasRectTransform.sizeDelta), min);
+            clipped = new Rect(min, max - min);
+        }
     }
 
     /// <summary>

@@ -4,7 +4,6 @@ namespace Mk.Common.GveInterface { }
 namespace Mk.Common.Mp { }
 namespace Mk.Common.Util { }
 namespace Mk.Common.ThreeD { }
-namespace Mk.Common.Json { }
 namespace Mk.Common.Gamecore { }
 namespace Mk.AI { }
 namespace Mk.FB { }

@@ -211,8 +211,12 @@ namespace UnityEngine
     {
         public enum Edge { Left, Right, Top, Bottom }
 
-        public Vector2 anchorMin, anchorMax, anchoredPosition, sizeDelta;
+        public Vector2 anchorMin, anchorMax, anchoredPosition;
         public Vector2 pivot = new Vector2(0.5f, 0.5f);
+        private Vector2 delta;
+
+        /// <summary>A root canvas's is the canvas size, as Unity's canvas sets it.</summary>
+        public Vector2 sizeDelta { get => RootCanvas != null ? new Vector2(rect.width, rect.height) : delta; set => delta = value; }
 
         private Canvas RootCanvas => parent is RectTransform ? null : gameObject.GetComponent<Canvas>();
 
@@ -284,11 +288,11 @@ namespace UnityEngine
             float pos = fromEnd ? -inset - size * (1 - pv) : inset + size * pv;
             if (horizontal)
             {
-                anchorMin.x = anchorMax.x = anchor; sizeDelta.x = size; anchoredPosition.x = pos;
+                anchorMin.x = anchorMax.x = anchor; delta.x = size; anchoredPosition.x = pos;
             }
             else
             {
-                anchorMin.y = anchorMax.y = anchor; sizeDelta.y = size; anchoredPosition.y = pos;
+                anchorMin.y = anchorMax.y = anchor; delta.y = size; anchoredPosition.y = pos;
             }
         }
 
@@ -297,7 +301,7 @@ namespace UnityEngine
             base.CopyFrom(other);
             if (other is RectTransform r)
             {
-                anchorMin = r.anchorMin; anchorMax = r.anchorMax; anchoredPosition = r.anchoredPosition; sizeDelta = r.sizeDelta; pivot = r.pivot;
+                anchorMin = r.anchorMin; anchorMax = r.anchorMax; anchoredPosition = r.anchoredPosition; delta = r.delta; pivot = r.pivot;
             }
         }
     }

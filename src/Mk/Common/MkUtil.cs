@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Mk.Common
@@ -9,6 +11,11 @@ namespace Mk.Common
         public static long TimeElapsedMs
         {
             get { return (long)Math.Round(Time.realtimeSinceStartupAsDouble * 1000); }
+        }
+
+        public static string Join<T>(IEnumerable<T> items, string separator, bool skipNulls)
+        {
+            return string.Join(separator, skipNulls ? items.Where(x => x != null) : items);
         }
     }
 }

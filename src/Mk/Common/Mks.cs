@@ -5,5 +5,6 @@ namespace Mk.Common
     {
         public static readonly MkUIString OK = new MkUIString("OK");
         public static readonly MkUIString Cancel = new MkUIString("Cancel");
+        public static readonly MkUIString Skip = new MkUIString("Skip");
     }
 }
