@@ -17,6 +17,8 @@ public class GveGameController : MonoBehaviour
     private readonly List<Func<bool>> backHandlers = new List<Func<bool>>();
     private GameObject panelLaunch;
 
+    public readonly GveSoundManager SoundManagerGeneral = new GveSoundManager();
+
     public Canvas TopCanvas { get; private set; }
     public GveUI_Dialog.Context DialogContext { get; private set; }
 
@@ -58,6 +60,17 @@ public class GveGameController : MonoBehaviour
     }
 
     /// <summary>
+    /// Plays a UI sound after delay seconds; none before the controller has started.
+    /// </summary>
+    public static void SoundPlayGeneral(string name, float delay = 0f)
+    {
+        if (gameController != null)
+        {
+            gameController.SoundManagerGeneral.PlayGeneral(name, delay);
+        }
+    }
+
+    /// <summary>
     /// Back goes to the newest handler first, then to older ones until one returns true.
     /// </summary>
     public void OnBackHandlerAdd(Func<bool> onBack)
@@ -79,6 +92,7 @@ public class GveGameController : MonoBehaviour
         canvasObject.AddComponent<GraphicRaycaster>();
         DialogContext = new GveUI_Dialog.Context(TopCanvas);
 
+        GveIAP.Singleton.InitializePurchasing();
         ShowLaunchScreen();
     }
 
@@ -86,6 +100,8 @@ public class GveGameController : MonoBehaviour
     {
         panelLaunch = GetUIInstance("Panel/PanelLaunch");
         panelLaunch.transform.SetParent(TopCanvas.transform, false);
+        GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonBuyGold"),
+            () => GveUI_DialogBuyGold.Create(DialogContext, null), null);
     }
 
     void Update()

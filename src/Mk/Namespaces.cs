@@ -2,7 +2,6 @@
 namespace Mk.Common.Gve { }
 namespace Mk.Common.GveInterface { }
 namespace Mk.Common.Mp { }
-namespace Mk.Common.Util { }
 namespace Mk.Common.ThreeD { }
 namespace Mk.Common.Json { }
 namespace Mk.Common.Gamecore { }

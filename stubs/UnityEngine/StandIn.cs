@@ -17,6 +17,10 @@ namespace UnityEngine
         internal static float scroll;
         internal static readonly List<Touch> touches = new List<Touch>();
         internal static readonly List<Object> destroyQueue = new List<Object>();
+        private static readonly List<(int frame, Action action)> later = new List<(int, Action)>();
+
+        /// <summary>Runs the action at the end of a later frame (the billing stand-in's answers).</summary>
+        internal static void Later(Action action) { later.Add((Time.frameCount, action)); }
 
         public static void SetMouse(float x, float y) { mouse = new Vector3(x, y, 0); }
         public static void SetMouseButton(bool held) { mouseHeld = held; }
@@ -60,6 +64,9 @@ namespace UnityEngine
             {
                 if (b.started && b.isActiveAndEnabled && !b.destroyed) b.SendMessage("LateUpdate");
             }
+            var due = later.Where(l => l.frame < Time.frameCount).ToList();
+            later.RemoveAll(l => l.frame < Time.frameCount);
+            due.ForEach(l => l.action());
             foreach (Object o in destroyQueue.ToList()) DestroyNow(o);
             destroyQueue.Clear();
             mouseHeldBefore = mouseHeld;
@@ -92,6 +99,7 @@ namespace UnityEngine
             foreach (GameObject g in GameObject.all) g.destroyed = true;
             GameObject.all.Clear();
             destroyQueue.Clear();
+            later.Clear();
             touches.Clear();
             EventSystem.current.pointers.Clear();
             mouseHeld = mouseHeldBefore = escape = false;

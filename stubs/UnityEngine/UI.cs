@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: UI graphics, the UI raycaster and the EventSystem with pointer events.
+// Stand-in for the Unity engine: UI graphics, a layout group, the UI raycaster and the EventSystem with pointer events.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.EventSystems;
@@ -32,6 +32,22 @@ namespace UnityEngine.UI
 
     public class Button : Behaviour
     {
+    }
+
+    /// <summary>Lays its active children out left to right from its left edge, keeping their sizes and
+    /// heights (no spacing, child control and force expand off), after Update as Unity's layout pass does.</summary>
+    public class HorizontalLayoutGroup : MonoBehaviour
+    {
+        private void LateUpdate()
+        {
+            float x = 0;
+            foreach (RectTransform r in transform.children.OfType<RectTransform>().Where(r => r.gameObject.activeSelf))
+            {
+                r.anchorMin.x = r.anchorMax.x = 0;
+                r.anchoredPosition.x = x + r.sizeDelta.x * r.pivot.x;
+                x += r.sizeDelta.x;
+            }
+        }
     }
 
     public sealed class GraphicRaycaster : Behaviour

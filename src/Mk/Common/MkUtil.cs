@@ -10,5 +10,11 @@ namespace Mk.Common
         {
             get { return (long)Math.Round(Time.realtimeSinceStartupAsDouble * 1000); }
         }
+
+        /// <summary>True for null, empty or white space only.</summary>
+        public static bool IsBlank(string s)
+        {
+            return string.IsNullOrWhiteSpace(s);
+        }
     }
 }

@@ -5,5 +5,7 @@ namespace Mk.Common
     {
         public static readonly MkUIString OK = new MkUIString("OK");
         public static readonly MkUIString Cancel = new MkUIString("Cancel");
+        public static readonly MkUIString ErrorTryAgainLater = new MkUIString("Something went wrong. Please try again later.");
+        public static readonly MkUIString BuyGoldSuccess = new MkUIString("Thank you! The gold is yours.");
     }
 }
