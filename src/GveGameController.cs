@@ -25,6 +25,8 @@ public class GveGameController : MonoBehaviour
     /// <summary>The folder of the cloud content's images.</summary>
     public string CloudFolder = Path.Combine(Application.persistentDataPath, "Cloud");
 
+    public readonly GveSoundManager SoundManagerGeneral = new GveSoundManager();
+
     public Canvas TopCanvas { get; private set; }
     public GveUI_Dialog.Context DialogContext { get; private set; }
 
@@ -66,6 +68,17 @@ public class GveGameController : MonoBehaviour
     }
 
     /// <summary>
+    /// Plays a UI sound after delay seconds; none before the controller has started.
+    /// </summary>
+    public static void SoundPlayGeneral(string name, float delay = 0f)
+    {
+        if (gameController != null)
+        {
+            gameController.SoundManagerGeneral.PlayGeneral(name, delay);
+        }
+    }
+
+    /// <summary>
     /// Back goes to the newest handler first, then to older ones until one returns true.
     /// </summary>
     public void OnBackHandlerAdd(Func<bool> onBack)
@@ -89,6 +102,7 @@ public class GveGameController : MonoBehaviour
         DialogContext = new GveUI_Dialog.Context(TopCanvas);
         cloudSync = new GveUI_CloudSync(new MkCloudContent(CloudFolder));
 
+        GveIAP.Singleton.InitializePurchasing();
         ShowLaunchScreen();
     }
 
@@ -97,6 +111,8 @@ public class GveGameController : MonoBehaviour
         panelLaunch = GetUIInstance("Panel/PanelLaunch");
         panelLaunch.transform.SetParent(TopCanvas.transform, false);
         imageCloud = GveUtil.FindChildComponent<Image>(panelLaunch, "ImageCloud");
+        GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonBuyGold"),
+            () => GveUI_DialogBuyGold.Create(DialogContext, null), null);
     }
 
     void Update()

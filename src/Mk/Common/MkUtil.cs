@@ -17,5 +17,11 @@ namespace Mk.Common
         {
             return string.Join(separator, skipNulls ? items.Where(x => x != null) : items);
         }
+
+        /// <summary>True for null, empty or white space only.</summary>
+        public static bool IsBlank(string s)
+        {
+            return string.IsNullOrWhiteSpace(s);
+        }
     }
 }

@@ -6,5 +6,7 @@ namespace Mk.Common
         public static readonly MkUIString OK = new MkUIString("OK");
         public static readonly MkUIString Cancel = new MkUIString("Cancel");
         public static readonly MkUIString Skip = new MkUIString("Skip");
+        public static readonly MkUIString ErrorTryAgainLater = new MkUIString("Something went wrong. Please try again later.");
+        public static readonly MkUIString BuyGoldSuccess = new MkUIString("Thank you! The gold is yours.");
     }
 }
