@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Mk.Common;
 using Mk.Common.Server;
 using UnityEngine;
@@ -10,12 +11,21 @@ using UnityEngine.UI;
 public class GveGameController : MonoBehaviour
 {
     private static readonly MkLog log = new MkLog(typeof(GveGameController));
+    private const long CloudImageMs = 3000;
 
     private static GveGameController gameController;
     private static readonly List<MkLogin.MkUnityQueuedAction> queuedActions = new List<MkLogin.MkUnityQueuedAction>();
 
     private readonly List<Func<bool>> backHandlers = new List<Func<bool>>();
     private GameObject panelLaunch;
+    private Image imageCloud;
+    private GveUI_CloudSync cloudSync;
+    private long nextCloudImageMs;
+
+    /// <summary>The folder of the cloud content's images.</summary>
+    public string CloudFolder = Path.Combine(Application.persistentDataPath, "Cloud");
+
+    public readonly GveSoundManager SoundManagerGeneral = new GveSoundManager();
 
     public Canvas TopCanvas { get; private set; }
     public GveUI_Dialog.Context DialogContext { get; private set; }
@@ -58,6 +68,17 @@ public class GveGameController : MonoBehaviour
     }
 
     /// <summary>
+    /// Plays a UI sound after delay seconds; none before the controller has started.
+    /// </summary>
+    public static void SoundPlayGeneral(string name, float delay = 0f)
+    {
+        if (gameController != null)
+        {
+            gameController.SoundManagerGeneral.PlayGeneral(name, delay);
+        }
+    }
+
+    /// <summary>
     /// Back goes to the newest handler first, then to older ones until one returns true.
     /// </summary>
     public void OnBackHandlerAdd(Func<bool> onBack)
@@ -73,12 +94,15 @@ public class GveGameController : MonoBehaviour
     void Start()
     {
         gameController = this;
+        MkLogin.SignIn();
 
         GameObject canvasObject = new GameObject("Canvas");
         TopCanvas = canvasObject.AddComponent<Canvas>();
         canvasObject.AddComponent<GraphicRaycaster>();
         DialogContext = new GveUI_Dialog.Context(TopCanvas);
+        cloudSync = new GveUI_CloudSync(new MkCloudContent(CloudFolder));
 
+        GveIAP.Singleton.InitializePurchasing();
         ShowLaunchScreen();
     }
 
@@ -86,6 +110,9 @@ public class GveGameController : MonoBehaviour
     {
         panelLaunch = GetUIInstance("Panel/PanelLaunch");
         panelLaunch.transform.SetParent(TopCanvas.transform, false);
+        imageCloud = GveUtil.FindChildComponent<Image>(panelLaunch, "ImageCloud");
+        GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonBuyGold"),
+            () => GveUI_DialogBuyGold.Create(DialogContext, null), null);
     }
 
     void Update()
@@ -99,6 +126,13 @@ public class GveGameController : MonoBehaviour
         foreach (MkLogin.MkUnityQueuedAction action in actions)
         {
             action();
+        }
+
+        if (panelLaunch != null && panelLaunch.activeInHierarchy && MkUtil.TimeElapsedMs >= nextCloudImageMs)
+        {
+            nextCloudImageMs = MkUtil.TimeElapsedMs + CloudImageMs;
+            imageCloud.sprite = cloudSync.GetNextSprite();
+            imageCloud.enabled = imageCloud.sprite != null;
         }
 
         if (Input.GetKeyDown(KeyCode.Escape))
