@@ -11,6 +11,9 @@ public class GveGameController : MonoBehaviour
 {
     private static readonly MkLog log = new MkLog(typeof(GveGameController));
 
+    public const int LayerTerrain = 8, LayerUnitsTeammate = 9, LayerUnitsEnemy = 10;
+    public const int LayerTerrainMask = 1 << LayerTerrain, LayerUnitsTeammateMask = 1 << LayerUnitsTeammate, LayerUnitsEnemyMask = 1 << LayerUnitsEnemy;
+
     private static GveGameController gameController;
     private static readonly List<MkLogin.MkUnityQueuedAction> queuedActions = new List<MkLogin.MkUnityQueuedAction>();
 

@@ -5,6 +5,14 @@ namespace Mk.Common.Mp { }
 namespace Mk.Common.Util { }
 namespace Mk.Common.ThreeD { }
 namespace Mk.Common.Json { }
-namespace Mk.Common.Gamecore { }
 namespace Mk.AI { }
 namespace Mk.FB { }
+// Imported namespaces of the engine and libraries; they must be declared in this assembly, since an
+// empty namespace of a referenced assembly is not visible.
+namespace UnityEngine.SceneManagement { }
+namespace UnityEngine.Networking { }
+namespace UnityEngine.Assertions { }
+namespace UnityEngine.Profiling { }
+namespace Pathfinding { }
+namespace Stores { }
+namespace Photon { }

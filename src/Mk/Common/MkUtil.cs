@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Mk.Common.Gamecore;
 using UnityEngine;
 
 namespace Mk.Common
@@ -9,6 +11,31 @@ namespace Mk.Common
         public static long TimeElapsedMs
         {
             get { return (long)Math.Round(Time.realtimeSinceStartupAsDouble * 1000); }
+        }
+
+        private static readonly System.Random random = new System.Random();
+
+        /// <summary>Puts the list in a random order, in place.</summary>
+        public static void Shuffle<T>(IList<T> list)
+        {
+            for (int i = list.Count - 1; i > 0; i--)
+            {
+                int j = random.Next(i + 1);
+                T swap = list[i];
+                list[i] = list[j];
+                list[j] = swap;
+            }
+        }
+
+        public static bool IsOwned(IMkUnitStats unit)
+        {
+            return unit.IsOwned;
+        }
+
+        /// <summary>Whether the unit is free to play at the time, e.g. a game's TGameStart.</summary>
+        public static bool IsFree(IMkUnitStats unit, long t)
+        {
+            return unit.TFreeStart <= t && t < unit.TFreeEnd;
         }
     }
 }
