@@ -10,9 +10,10 @@ public static class Program
 
     public static int Main(string[] args)
     {
-        for (int i = 0; i + 1 < args.Length; i++)
+        for (int i = 0; i < args.Length; i++)
         {
-            if (args[i] == "--data") Application.persistentDataPath = args[i + 1];
+            if (args[i] == "--data" && i + 1 < args.Length) Application.persistentDataPath = args[i + 1];
+            if (args[i] == "--dbg") GveGameController.DbgShowDbgStrings = true;
         }
         new GameObject("GameController").AddComponent<GveGameController>();
         StandIn.RunFrame();

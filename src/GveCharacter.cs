@@ -172,10 +172,10 @@ public class GveCharacter : MonoBehaviour
     private Vector3 ToWorld(MkVector2 grid)
     {
         Vector3 world = aStar.GridToWorld(grid);
-        RaycastHit hit;
-        if (Physics.Raycast(new Ray(world + new Vector3(0f, 100f, 0f), Vector3.down), out hit, float.PositiveInfinity, GveGameController.LayerTerrainMask))
+        float terrainY;
+        if (GveGame.GetTerrainY(world, out terrainY))
         {
-            world.y = hit.point.y;
+            world.y = terrainY;
         }
         return world;
     }

@@ -950,7 +950,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         PanelSelectCountdown = GveUtil.FindChild(panel, "PanelSelectCountdown");
         selectTextCountdown = GveUtil.FindComponent<Text>(panel, "TextCountdown");
         unitChooser = GveUtil.FindComponent<GveUI_UnitChooser>(panel, "UnitChooser");
-        unitChooser.Init(MkGame.AllUnits, IsUnitAvailable, SetUnitListSelection);
+        unitChooser.Init(MkCharacter.Catalogue, IsUnitAvailable, SetUnitListSelection);
         PanelUnlock = GveUtil.FindComponent<GveUI_PanelUnlock>(panel, "PanelUnlock");
         PanelUnlock.gameObject.SetActive(false);
         selectButtonLockIn = GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panel, "TextButtonLockIn"), OnClickLockIn, null);
@@ -1011,7 +1011,10 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
     private void OnClickLockIn()
     {
         OnThisClientTeamSelectionDone();
-        CheckAllClientsTeamSelectDone();
+    }
+
+    void UpdateHandleUserInput(int executeGameCommandsMaxMs)
+    {
     }
 
     void InitTrackCamera(int clientNumber)
@@ -1034,24 +1037,20 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         selectedUnits.Clear();
         selectedUnits.AddRange(units);
         bool isMulti = selectedUnits.Count > 1;
+        float scale = isMulti ? ScaleMultiSelectAbilityButtons : 1f;
         int nShown = 0;
-        foreach (GveCharacter unit in thisTeamUnits)
+        foreach (GveUI_AttackButton button in abilityButtons)
         {
-            int nUnitShown = 0;
-            foreach (GveUI_AttackButton button in abilityButtons)
+            int iUnitAbility = abilityButtons.TakeWhile(b => b != button).Count(b => b.Character == button.Character);
+            bool isShown = selectedUnits.Contains(button.Character) && (!isMulti || iUnitAbility < MaxNAbilitiesPerUnitMultiSelect);
+            button.gameObject.SetActive(isShown);
+            if (isShown)
             {
-                bool isShown = button.Character == unit && selectedUnits.Contains(unit) && (!isMulti || nUnitShown < MaxNAbilitiesPerUnitMultiSelect);
-                button.gameObject.SetActive(isShown);
-                if (isShown)
-                {
-                    nUnitShown++;
-                    RectTransform rt = (RectTransform)button.transform;
-                    float scale = isMulti ? ScaleMultiSelectAbilityButtons : 1f;
-                    rt.localScale = new Vector3(scale, scale, 1);
-                    rt.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, nShown % 3 * 145 * scale, 140);
-                    rt.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, nShown / 3 * 75 * scale, 70);
-                    nShown++;
-                }
+                RectTransform rt = (RectTransform)button.transform;
+                rt.localScale = new Vector3(scale, scale, 1);
+                rt.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Left, nShown % 3 * 145 * scale, 140);
+                rt.SetInsetAndSizeFromParentEdge(RectTransform.Edge.Top, nShown / 3 * 75 * scale, 70);
+                nShown++;
             }
         }
         foreach (GveUI_UnitButton button in unitButtons)
@@ -1105,7 +1104,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
 
     MkVector2 GetGridPosition(GveCharacter character)
     {
-        return AStar.WorldToGrid(character.transform.position);
+        return character.GridPosition;
     }
 
     GveCharacter DbgFindClosestEnemy(GveCharacter character)

@@ -765,7 +765,7 @@ public partial class GveGame : IMkAIGameState {
 			return;
 		}
 		isThisClientTeamSelectDone= true;
-		List<MkCharacter> available= MkGame.AllUnits.Where(u => !CurrentSelectedTeamUnits.Contains(u) && IsUnitAvailable(u)).ToList();
+		List<MkCharacter> available= MkCharacter.Catalogue.Where(u => !CurrentSelectedTeamUnits.Contains(u) && IsUnitAvailable(u)).ToList();
 		CurrentSelectedTeamUnits.AddRange(PickRandomTeam(available,NUnitsPerTeam - CurrentSelectedTeamUnits.Count));
 		for (int i= 0; i < unitButtons.Count; i++) {
 			unitButtons[i].SetUnitPreview(i < CurrentSelectedTeamUnits.Count ? CurrentSelectedTeamUnits[i] : null);
@@ -774,24 +774,29 @@ public partial class GveGame : IMkAIGameState {
 		selectTextCountdown= null;
 		PanelSelectCountdown.transform.parent.gameObject.SetActive(false);
 		game.SetTeam(MyClientNumber,CurrentSelectedTeamUnits);
+		CheckAllClientsTeamSelectDone();
 	}
 
 	/// <summary>
-	/// Against the AI, its team is picked here; the core starts the match once every team is set.
+	/// Against the AI, its team is picked once this client is done; the core starts the match once every
+	/// team is set.
 	/// </summary>
 	private void CheckAllClientsTeamSelectDone() {
-		if (vsAi) {
-			game.SetTeam(1 - MyClientNumber,PickRandomTeam(MkGame.AllUnits,NUnitsPerTeam).ToList<IMkUnitStats>());
+		if (vsAi && isThisClientTeamSelectDone && !isAITeamSelectDone) {
+			isAITeamSelectDone= true;
+			game.SetTeam(1 - MyClientNumber,PickRandomTeam(MkCharacter.Catalogue,NUnitsPerTeam));
 		}
 	}
+
+	private bool isAITeamSelectDone;
 
 	private bool IsUnitAvailable(IMkUnitStats unit) {
 		return MkUtil.IsOwned(unit) || MkUtil.IsFree(unit,GameInfo.TGameStart);
 	}
 
 	private void ExecuteAddUnit(MkGameAction2AddUnit action) {
-		bool isThisTeam= action.Team == MyClientNumber;
-		GveCharacter unit= GveCharacter.Create(action,isThisTeam);
+		bool isThisTeam= action.Character.Team == MyClientNumber;
+		GveCharacter unit= GveCharacter.Create(action,isThisTeam,AStar);
 		idToCharacter[action.UnitId]= unit;
 		allUnits.Add(unit);
 		if (isThisTeam) {
@@ -829,35 +834,43 @@ public partial class GveGame : IMkAIGameState {
 		}
 		activityButtonHandler.Set(abilityButtons);
 		miniMap.Init(allUnits,thisTeamUnits);
+		stashInventory.Init(thisTeamUnits);
 		panelCombat.SetActive(true);
 		GetTrackCamera().UnityCamera.cullingMask= -1;
 		CharactersAreReady= true;
+		gameController.Music.SetMode(GveMusic.ThemeMode.Battle);
 		SetSelectedUnits(new List<GveCharacter>(thisTeamUnits));
 	}
 
 	private void ExecuteUnitSnapshot(MkGameAction2UnitSnapshot action) {
 		GveCharacter unit= IdToCharacter(action.UnitId);
-		unit.SetSnapshot(action);
+		unit.SetSnapshot(action.Snapshot);
 		foreach (GveUI_ButtonDeadUnit button in deadEnemyButtons) {
 			button.gameObject.SetActive(button.Character.IsDead);
 		}
 	}
 
 	private void ExecuteEffectStart(MkGameAction2EffectStart action) {
-		GveEffect.Start(action);
+		GveEffect.Start(action.EffectId,action.Attack,AStar.GridToWorld(action.TargetPosition));
 	}
 
 	private void ExecuteEffectEnd(MkGameAction2EffectEnd action) {
-		GveEffect.End(action);
+		GveEffect.End(action.EffectId);
 	}
 
 	private void ExecuteEffectPlay(MkGameAction2EffectPlay action) {
-		GveEffect.Play(action);
+		GveEffect.Play(action.EffectId,AStar.GridToWorld(action.Position));
 	}
 
+	/// <summary>
+	/// The other clients' players that are not the AI are the human opponents.
+	/// </summary>
 	private void ExecuteTeamInfo(MkGameAction2TeamInfo action) {
-		if (action.Team == MyClientNumber) {
-			stashInventory.NDrops= action.NDropsStashed;
+		humanOpponentUserIds.Clear();
+		for (int i= 0; i < action.UserIds.Length; i++) {
+			if (i != MyClientNumber && !action.IsAI[i]) {
+				humanOpponentUserIds.Add(action.UserIds[i]);
+			}
 		}
 	}
 
@@ -869,8 +882,8 @@ public partial class GveGame : IMkAIGameState {
 	/// The victory or defeat panel shows; its button ends the match.
 	/// </summary>
 	private void ExecuteVictory(MkGameAction2Victory action) {
-		TeamThatWon= game.Battle.Teams[action.WinningTeam];
-		log.Info("ExecuteVictory team ",action.WinningTeam," this team won ",TeamThatWon == myTeam);
+		TeamThatWon= action.TeamThatWon;
+		log.Info("ExecuteVictory ",TeamThatWon," this team won ",TeamThatWon == myTeam);
 		panelVictoryDefeat.Show(TeamThatWon == myTeam,EndMultiplayerGame);
 	}
 }

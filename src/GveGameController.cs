@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Mk.Common;
+using Mk.Common.Json;
 using Mk.Common.Server;
+using Mk.Common.Util;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -12,6 +14,7 @@ public class GveGameController : MonoBehaviour
 {
     private static readonly MkLog log = new MkLog(typeof(GveGameController));
     private const long CloudImageMs = 3000;
+    private const int ExecuteGameCommandsMaxMs = 20;
 
     public const int LayerTerrain = 8, LayerUnitsTeammate = 9, LayerUnitsEnemy = 10;
     public const int LayerTerrainMask = 1 << LayerTerrain, LayerUnitsTeammateMask = 1 << LayerUnitsTeammate, LayerUnitsEnemyMask = 1 << LayerUnitsEnemy;
@@ -24,6 +27,24 @@ public class GveGameController : MonoBehaviour
     private Image imageCloud;
     private GveUI_CloudSync cloudSync;
     private long nextCloudImageMs;
+    private long lastGameId;
+    private Text textDbg;
+
+    /// <summary>
+    /// Shows the debug strings and the clock-sync panel in a match; off unless the host turns it on.
+    /// </summary>
+    public static bool DbgShowDbgStrings;
+
+    public string DbgPerformanceString0 { get; set; }
+
+    public readonly FrameTimer DbgFps = new FrameTimer();
+
+    public readonly GveMusic Music = new GveMusic();
+
+    /// <summary>
+    /// The battle map, from the first match on.
+    /// </summary>
+    public GveBattleZone BattleZone { get; private set; }
 
     /// <summary>The folder of the cloud content's images.</summary>
     public string CloudFolder = Path.Combine(Application.persistentDataPath, "Cloud");
@@ -107,6 +128,48 @@ public class GveGameController : MonoBehaviour
 
         GveIAP.Singleton.InitializePurchasing();
         ShowLaunchScreen();
+        if (DbgShowDbgStrings)
+        {
+            textDbg = new GameObject("TextDbg").AddComponent<Text>();
+            textDbg.transform.SetParent(TopCanvas.transform, false);
+            textDbg.rectTransform.sizeDelta = new Vector2(400, 30);
+            textDbg.rectTransform.anchoredPosition = new Vector2(200, 785);
+        }
+    }
+
+    /// <summary>
+    /// A match against the AI: slot 0 is this user, slot 1 the AI.
+    /// </summary>
+    private void OnPlay()
+    {
+        MkDbGame gameInfo = new MkDbGame { GameId = ++lastGameId, TGameStart = MkLogin.GetServerTNow() };
+        gameInfo.Slots.Add(new MkDbGame.Slot { UserId = MkLogin.CurrentUser.UserId });
+        gameInfo.Slots.Add(new MkDbGame.Slot());
+        panelLaunch.SetActive(false);
+        if (BattleZone == null)
+        {
+            BattleZone = GveBattleZone.Create();
+        }
+        GveGame.StartGame(this, gameInfo, MkLogin.CurrentUser, true, 0, null);
+    }
+
+    public void ReturnToLaunchScene()
+    {
+        panelLaunch.SetActive(true);
+    }
+
+    /// <summary>
+    /// A placeholder icon per league; none for league 0.
+    /// </summary>
+    public static Sprite GetLeagueIcon(int league)
+    {
+        if (league <= 0)
+        {
+            return null;
+        }
+        Sprite icon = Sprite.Create(new Texture2D(2, 2), new Rect(0, 0, 2, 2), new Vector2(0.5f, 0.5f));
+        icon.name = "League" + league;
+        return icon;
     }
 
     private void ShowLaunchScreen()
@@ -114,6 +177,7 @@ public class GveGameController : MonoBehaviour
         panelLaunch = GetUIInstance("Panel/PanelLaunch");
         panelLaunch.transform.SetParent(TopCanvas.transform, false);
         imageCloud = GveUtil.FindChildComponent<Image>(panelLaunch, "ImageCloud");
+        GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonPlay"), OnPlay, null);
         GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonBuyGold"),
             () => GveUI_DialogBuyGold.Create(DialogContext, null), null);
     }
@@ -147,6 +211,50 @@ public class GveGameController : MonoBehaviour
                     break;
                 }
             }
+        }
+
+        SoundManagerGeneral.Update();
+        DbgFps.Update(UnityTimeMs);
+        GveGame game = GveGame.GetGame();
+        if (game != null)
+        {
+            game.UpdateGame(ExecuteGameCommandsMaxMs);
+        }
+        if (textDbg != null)
+        {
+            textDbg.text = DbgPerformanceString0;
+        }
+    }
+
+    void LateUpdate()
+    {
+        GveGame game = GveGame.GetGame();
+        if (game != null)
+        {
+            game.LateUpdateGame();
+        }
+    }
+
+    /// <summary>
+    /// The frame times of the last second.
+    /// </summary>
+    public class FrameTimer
+    {
+        private readonly MkSamplerInt frameMs = new MkSamplerInt(30);
+        private long tLast = -1;
+
+        public void Update(long tNow)
+        {
+            if (tLast >= 0)
+            {
+                frameMs.Add((int)(tNow - tLast));
+            }
+            tLast = tNow;
+        }
+
+        public float GetRecentTypicalFpsMs()
+        {
+            return frameMs.Average;
         }
     }
 }

@@ -23,8 +23,9 @@ public class GveUI_AttackButton : GveUI_ImageButton
 
     public void UpdateRefreshUI(long tRender)
     {
-        bool isReady = Character.IsAlive && Character.GetAbilitySnapshot(Attack).IsReady(tRender);
-        text.text = Attack.Name + (Character.IsAbilityLockedForCast(Attack) ? " ..." : isReady ? "" : " (wait)");
-        IsEnabled = isReady;
+        bool isLocked = Character.IsAbilityLockedForCast(Attack);
+        bool isReady = Character.GetAbilitySnapshot(Attack).IsReady;
+        text.text = Attack.Name + (isLocked ? " ..." : isReady ? "" : " (wait)");
+        IsEnabled = Character.IsAlive && (isReady || isLocked);
     }
 }

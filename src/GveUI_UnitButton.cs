@@ -54,7 +54,7 @@ public class GveUI_UnitButton : GveUI_ImageButton
 
     public void UpdateRefreshUI(long tRender)
     {
-        textHealth.text = Character.IsDead ? "dead" : Mathf.Ceil(Character.StatSnapshot.Health) + " hp";
+        textHealth.text = Character.IsDead ? "dead" : Character.StatSnapshot.Health + " hp";
         IsEnabled = Character.IsAlive;
     }
 }

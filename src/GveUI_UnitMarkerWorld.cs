@@ -27,7 +27,7 @@ public class GveUI_UnitMarkerWorld : MonoBehaviour
         if (isShown)
         {
             ((RectTransform)transform).anchoredPosition = new Vector2(screen.x, screen.y) / canvas.scaleFactor;
-            GetComponentInChildren<Text>().text = character.name + " " + Mathf.Ceil(character.StatSnapshot.Health);
+            GetComponentInChildren<Text>().text = character.name + " " + character.StatSnapshot.Health;
         }
     }
 }

@@ -53,7 +53,7 @@ public class BuyGoldTests : Host
         Assert.Equal(Mks.BuyGoldSuccess.V, Message);
         Assert.Null(Find("PanelWaitCursor"));
         Assert.Contains(transaction, StandInStore.Confirmed);
-        Assert.Equal(("AcquireGold", 0f), Controller.SoundManagerGeneral.Played[^1]);
+        Assert.Equal("AcquireGold", Controller.SoundManagerGeneral.Played[^1]);
         Click("TextButtonOK");
         Assert.Null(Find("PanelDialogBuyGold"));
     }

@@ -9,11 +9,6 @@ using Xunit;
 
 public class CloudTests : Host
 {
-    static CloudTests()
-    {
-        Application.persistentDataPath = Directory.CreateTempSubdirectory("gve").FullName;
-    }
-
     private static string Folder(string name, params string[] files)
     {
         string dir = Path.Combine(Application.persistentDataPath, name);

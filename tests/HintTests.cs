@@ -13,7 +13,6 @@ public class HintTests : Host
 
     public HintTests()
     {
-        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "hints-" + Guid.NewGuid());
         Controller.OnBackHandlerAdd(() => ++backsBelow > 0);
         hints = GveUI_DialogHint.Create(Controller.DialogContext);
     }

@@ -10,7 +10,9 @@ public abstract class Host
 
     protected Host()
     {
+        GveGame.EndMultiplayerGame();
         StandIn.Reset();
+        Application.persistentDataPath = System.IO.Directory.CreateTempSubdirectory("gve").FullName;
         Controller = new GameObject("GameController").AddComponent<GveGameController>();
         Frames(2);
     }

@@ -121,6 +121,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T GetComponentInChildren<T>() where T : Component => gameObject.GetComponentInChildren<T>();
         internal virtual Component CloneFor(GameObject owner)
         {
             Component k = (Component)MemberwiseClone();
@@ -140,7 +141,7 @@ namespace UnityEngine
         internal bool started;
         private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
-        internal void SendMessage(string method)
+        public void SendMessage(string method)
         {
             if (!messages.TryGetValue((GetType(), method), out MethodInfo m))
             {
