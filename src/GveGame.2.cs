@@ -920,6 +920,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
 
     private GameObject panelCombat;
     private GameObject panelMarkers;
+    private bool isMiniMapPan;
     private float GlobalCameraZoom;
     private float IndicatorGlobalZoom;
     private float VerticalFOVMeters;
@@ -978,6 +979,8 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         stashInventory = GveUtil.FindComponent<GveUI_Stash>(panel, "PanelStash");
         panelDeadEnemies = GveUtil.FindChild(panel, "PanelDeadEnemies");
         deadEnemyButtons = new List<GveUI_ButtonDeadUnit>();
+        buttonSweepSelect = GveUtil.FindGameObject(panel, "ButtonSweepSelect").AddComponent<GveUI_ImageButton>();
+        buttonSweepSelect.Init(new GveUI_ImageButton.SimpleButtonHandler(UIToggleSweepSelect));
         sweepSelectImage = GveUtil.FindChild(panel, "SweepSelectImage");
         sweepSelectImage.SetActive(false);
         unitStatDialog = GveUtil.FindComponent<GveUI_PanelCharacter>(panel, "PanelStats");
@@ -1013,8 +1016,163 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         OnThisClientTeamSelectionDone();
     }
 
+    /// <summary>
+    /// One frame of mouse and touch input in combat: camera pan, fling and zoom, unit selection, ability
+    /// targeting and minimap pan. In team select and with the stats panel open, only the UI takes input.
+    /// </summary>
     void UpdateHandleUserInput(int executeGameCommandsMaxMs)
     {
+        if (!CharactersAreReady || currentUIMode == UIMode.StatsPanelOpen)
+        {
+            return;
+        }
+        UIUpdateIndicatorGlobalZoom();
+        UIUpdateHitTestGlobalZoom();
+        if (Input.mouseScrollDelta.y != 0)
+        {
+            UIDoScrollWheelZoom(Input.mouseScrollDelta.y);
+        }
+        if (Input.touchCount >= 2 || currentUIMode == UIMode.Zoom || currentUIMode == UIMode.TargetingZoom ||
+            currentUIMode == UIMode.SelectRect || currentUIMode == UIMode.MultiTouch)
+        {
+            UIHandleMultiTouch(Input.touchCount);
+            return;
+        }
+        Vector2 pointer = Input.mousePosition;
+        if (Input.GetMouseButtonDown(0))
+        {
+            if (IsModeTargeting(currentUIMode) && !IsPointerOverUIObject())
+            {
+                UITargetingStartMouseDown();
+            }
+            else
+            {
+                UIStartMouseDown();
+            }
+            isMiniMapPan = (currentUIMode == UIMode.UI || currentUIMode == UIMode.TargetingIdle) && IsPointerOverUIObject(miniMap.gameObject);
+            if (isMiniMapPan)
+            {
+                UIMapPanStart(miniMap.ScreenToGrid(pointer));
+            }
+        }
+        else if (Input.GetMouseButton(0))
+        {
+            bool isDrag = (pointer - startMouseDownPosition).magnitude >= MinDragThresholdInches * GetScreenDPI();
+            switch (currentUIMode)
+            {
+                case UIMode.Touch1:
+                    if (isDrag) UIStartPan();
+                    break;
+                case UIMode.Pan: case UIMode.TargetingPan:
+                    UIDoPan();
+                    break;
+                case UIMode.TargetingTouch1:
+                    UIDoTargetingDrag();
+                    break;
+                case UIMode.SweepSelectTouch1:
+                    if (isDrag) UIStartSweepDrag();
+                    break;
+                case UIMode.SweepSelectDrag:
+                    UIDoSweepDrag();
+                    UISweepSelectUpdateSelectedUnits();
+                    break;
+                case UIMode.UI: case UIMode.TargetingIdle:
+                    if (isMiniMapPan) UIMapPanUpdate(miniMap.ScreenToGrid(pointer));
+                    break;
+            }
+        }
+        else if (Input.GetMouseButtonUp(0))
+        {
+            isMiniMapPan = false;
+            switch (currentUIMode)
+            {
+                case UIMode.Touch1: case UIMode.SweepSelectTouch1:
+                    UISweepSelectUpdateSelectedUnits();
+                    UIGoToIdle();
+                    break;
+                case UIMode.Pan: case UIMode.TargetingPan:
+                    if (UIEndTouchIsFling()) UIGoToFling(); else UIGoToIdle();
+                    break;
+                case UIMode.TargetingTouch1:
+                    UIEndTargetingTouch();
+                    break;
+                case UIMode.SweepSelectDrag:
+                    UISweepSelectUpdateSelectedUnits();
+                    UIEndSweepSelect();
+                    UIGoToIdle();
+                    break;
+                case UIMode.UI:
+                    UIGoToIdle();
+                    break;
+            }
+        }
+        else if ((currentUIMode == UIMode.Fling || currentUIMode == UIMode.TargetingFling) && UIDoPanFling())
+        {
+            UIGoToIdle();
+        }
+    }
+
+    /// <summary>
+    /// Two fingers pinch-zoom, or draw a selection rect in sweep mode; more go to multi-touch. Lifting them
+    /// resumes a pan with one finger left, else returns to idle.
+    /// </summary>
+    void UIHandleMultiTouch(int nTouches)
+    {
+        if (nTouches > 2)
+        {
+            if (currentUIMode != UIMode.MultiTouch) UIGoToMultiTouch();
+        }
+        else if (nTouches == 2)
+        {
+            switch (currentUIMode)
+            {
+                case UIMode.Zoom: case UIMode.TargetingZoom:
+                    UIDoPinchZoom();
+                    break;
+                case UIMode.SelectRect:
+                    UIDoSelectRect();
+                    break;
+                case UIMode.MultiTouch:
+                    break;
+                default:
+                    if (isModeSweepSelectUnits && MultiTouchUnitSweepSelect) UIStartTouchSelectRect(); else UIStartPinchZoom();
+                    break;
+            }
+        }
+        else
+        {
+            bool isResume = nTouches == 1 && (currentUIMode == UIMode.Zoom || currentUIMode == UIMode.TargetingZoom);
+            if (currentUIMode == UIMode.SelectRect) UIEndSweepSelect();
+            if (isResume) UIResumePan(); else UIGoToIdle();
+        }
+    }
+
+    /// <summary>
+    /// A release over the map casts the aimed ability at that point, in that direction or on the unit there;
+    /// over the UI, or with no unit for a unit ability, it cancels.
+    /// </summary>
+    void UIEndTargetingTouch()
+    {
+        GveUI_AttackButton attackButton = targetingAttackButton;
+        if (!IsPointerOverUIObject() && UIDoTargetingDrag())
+        {
+            MkVector2 point = AStar.WorldToGrid(uiTargeting.TouchPosition.Value);
+            MkVector2 from = GetGridPosition(attackButton.Character);
+            GveCharacter target = RayCastUnits(GveGameController.LayerUnitsTeammateMask | GveGameController.LayerUnitsEnemyMask, null);
+            MkAttackTargetType targetType = attackButton.Attack.TargetType;
+            if (targetType != MkAttackTargetType.Unit || target != null)
+            {
+                TriggerAbility(attackButton, target == null ? null : target.Character,
+                    targetType == MkAttackTargetType.Direction ? new MkVector2(point.x - from.x, point.y - from.y) : point);
+            }
+        }
+        UITargetingEnd();
+    }
+
+    void UIToggleSweepSelect()
+    {
+        isModeSweepSelectUnits = !isModeSweepSelectUnits;
+        buttonSweepSelect.GetComponentInChildren<Text>().text = isModeSweepSelectUnits ? "Sweep on" : "Sweep";
     }
 
     void InitTrackCamera(int clientNumber)
@@ -1094,7 +1252,22 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
                 return unit;
             }
         }
-        return null;
+        // A miss still picks the closest unit on the layers within the touch error radius of the ground point.
+        GveCharacter closest = null;
+        if (Physics.Raycast(ray, out hit, float.PositiveInfinity, GveGameController.LayerTerrainMask))
+        {
+            float closestDistance = GlobalHitTestTouchErrorRadius;
+            foreach (GveCharacter unit in allUnits)
+            {
+                float distance = (unit.transform.position - hit.point).magnitude;
+                if (unit.IsAlive && unit.gameObject.activeSelf && (layerMask & (1 << unit.gameObject.layer)) != 0 && distance <= closestDistance)
+                {
+                    closest = unit;
+                    closestDistance = distance;
+                }
+            }
+        }
+        return closest;
     }
 
     GveUI_AttackButton FindActivityButton(GveCharacter character, MkAttack attack)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Mk.Common;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -25,6 +26,17 @@ public class GveUI_MiniMap : MonoBehaviour
             ((RectTransform)dot.transform).sizeDelta = new Vector2(8, 8);
             dots[unit] = dot;
         }
+    }
+
+    /// <summary>
+    /// The grid point under a screen position.
+    /// </summary>
+    public MkVector2 ScreenToGrid(Vector2 screen)
+    {
+        Vector3[] corners = new Vector3[4];
+        ((RectTransform)transform).GetWorldCorners(corners);
+        return new MkVector2((screen.x - corners[0].x) / (corners[2].x - corners[0].x) * MapWorldSize,
+            (screen.y - corners[0].y) / (corners[2].y - corners[0].y) * MapWorldSize);
     }
 
     public void UpdateRefreshUI(long tRender, bool isShown)

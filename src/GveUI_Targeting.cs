@@ -7,7 +7,10 @@ public class GveUI_Targeting : MonoBehaviour
 {
     private GveCharacter caster;
     private MkAttack attack;
-    private Vector3? touchPosition;
+    /// <summary>
+    /// The aimed point on the map, while there is one.
+    /// </summary>
+    public Vector3? TouchPosition { get; private set; }
     private GameObject indicator;
     private Text textTargeting;
     private Text textDetail;
@@ -22,6 +25,7 @@ public class GveUI_Targeting : MonoBehaviour
     {
         this.canvas = canvas;
         indicator = GveUtil.FindChild(gameObject, "ImageTargetingIndicator");
+        indicator.GetComponent<Image>().raycastTarget = false;
         textTargeting = GveUtil.FindComponent<Text>(gameObject, "TextTargeting");
         textDetail = GveUtil.FindComponent<Text>(gameObject, "TextAbilityDetail");
         UITargetingEnd();
@@ -37,7 +41,7 @@ public class GveUI_Targeting : MonoBehaviour
     {
         this.caster = caster;
         this.attack = attack;
-        touchPosition = null;
+        TouchPosition = null;
         textTargeting.text = "Aim " + attack.Name;
         textTargeting.gameObject.SetActive(true);
     }
@@ -46,29 +50,29 @@ public class GveUI_Targeting : MonoBehaviour
     {
         caster = null;
         attack = null;
-        touchPosition = null;
+        TouchPosition = null;
         textTargeting.gameObject.SetActive(false);
         indicator.SetActive(false);
     }
 
     public void SetTargetingUITouchPosition(Vector3 position)
     {
-        touchPosition = position;
+        TouchPosition = position;
     }
 
     public void ClearTargetingUITouchPosition()
     {
-        touchPosition = null;
+        TouchPosition = null;
     }
 
     public void Update(long tRender)
     {
         Camera camera = Camera.main;
-        bool isShown = attack != null && touchPosition.HasValue && !IsHidden && camera != null;
+        bool isShown = attack != null && TouchPosition.HasValue && !IsHidden && camera != null;
         indicator.SetActive(isShown);
         if (isShown)
         {
-            Vector3 screen = camera.WorldToScreenPoint(touchPosition.Value);
+            Vector3 screen = camera.WorldToScreenPoint(TouchPosition.Value);
             ((RectTransform)indicator.transform).anchoredPosition = new Vector2(screen.x, screen.y) / canvas.scaleFactor;
         }
     }

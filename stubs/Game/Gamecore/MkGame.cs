@@ -38,7 +38,7 @@ namespace Mk.Common.Gamecore
         public delegate void SendMessageToOthers(string message);
 
         public const int TurnMs = 100, ProtectMs = 5000;
-        private const int UnderAttackMs = 2000, AIDecisionMs = 2500;
+        private const int UnderAttackMs = 2000, AIDecisionMs = 4000;
         private const float CastleObserverRange = 31f, StartAhead = 8f, StartSpacing = 6f;
 
         private class Hit

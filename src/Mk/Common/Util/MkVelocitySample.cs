@@ -43,14 +43,14 @@ namespace Mk.Common.Util
         }
 
         /// <summary>
-        /// Pixels per second from the first to the last sample of the last preferredMs before tNow; zero
-        /// when those span less than minDurationMs.
+        /// Pixels per second from the last sample at least preferredMs before tNow (or the first sample) to the
+        /// last sample; zero when those span less than minDurationMs.
         /// </summary>
         public Vector2 GetVelocity(long tNow, int minDurationMs, int preferredMs)
         {
             int last = times.Count - 1;
-            int first = times.FindIndex(t => t >= tNow - preferredMs);
-            if (first < 0 || times[last] - times[first] < System.Math.Max(minDurationMs, 1))
+            int first = System.Math.Max(0, times.FindLastIndex(t => t <= tNow - preferredMs));
+            if (last < 0 || times[last] - times[first] < System.Math.Max(minDurationMs, 1))
             {
                 return Vector2.zero;
             }
