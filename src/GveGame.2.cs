@@ -990,6 +990,10 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         panelOpponentInfo.SetActive(false);
         opponentImageLeagueIcon = GveUtil.FindComponent<Image>(panel, "ImageLeagueIcon");
         opponentTextName = GveUtil.FindComponent<Text>(panel, "TextOpponentName");
+        if (GameInfo.IsPvP)
+        {
+            humanOpponentUserIds.AddRange(GameInfo.Slots.Where((slot, i) => i != MyClientNumber).Select(slot => slot.UserId));
+        }
         networkConnectionMonitor = GveUtil.FindComponent<GveUI_Network>(panel, "PanelNetwork");
         panelAnnounce = GveUtil.FindComponent<GveUI_Announce>(panel, "PanelAnnounce");
         panelVictoryDefeat = GveUtil.FindComponent<GveUI_VictoryDefeat>(panel, "PanelVictoryDefeat");

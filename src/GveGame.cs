@@ -863,15 +863,9 @@ public partial class GveGame : IMkAIGameState {
 	}
 
 	/// <summary>
-	/// The other clients' players that are not the AI are the human opponents.
+	/// Nothing to do: the human opponents are known from the slots since InitCombatUI.
 	/// </summary>
 	private void ExecuteTeamInfo(MkGameAction2TeamInfo action) {
-		humanOpponentUserIds.Clear();
-		for (int i= 0; i < action.UserIds.Length; i++) {
-			if (i != MyClientNumber && !action.IsAI[i]) {
-				humanOpponentUserIds.Add(action.UserIds[i]);
-			}
-		}
 	}
 
 	private void ExecuteDrops(MkGameAction2Drops action) {

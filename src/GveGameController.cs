@@ -145,12 +145,25 @@ public class GveGameController : MonoBehaviour
         MkDbGame gameInfo = new MkDbGame { GameId = ++lastGameId, TGameStart = MkLogin.GetServerTNow() };
         gameInfo.Slots.Add(new MkDbGame.Slot { UserId = MkLogin.CurrentUser.UserId });
         gameInfo.Slots.Add(new MkDbGame.Slot());
+        StartMatch(gameInfo, null);
+    }
+
+    /// <summary>
+    /// A match against another player, whom the game server finds; its messages go through photon.
+    /// </summary>
+    private void OnPlayOnline()
+    {
+        StartMatch(MkServerGames.FindOnlineMatch(MkLogin.CurrentUser), new GameObject("Photon").AddComponent<GvePhoton2>());
+    }
+
+    private void StartMatch(MkDbGame gameInfo, GvePhoton2 photon)
+    {
         panelLaunch.SetActive(false);
         if (BattleZone == null)
         {
             BattleZone = GveBattleZone.Create();
         }
-        GveGame.StartGame(this, gameInfo, MkLogin.CurrentUser, true, 0, null);
+        GveGame.StartGame(this, gameInfo, MkLogin.CurrentUser, photon == null, 0, photon);
     }
 
     public void ReturnToLaunchScene()
@@ -178,6 +191,7 @@ public class GveGameController : MonoBehaviour
         panelLaunch.transform.SetParent(TopCanvas.transform, false);
         imageCloud = GveUtil.FindChildComponent<Image>(panelLaunch, "ImageCloud");
         GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonPlay"), OnPlay, null);
+        GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonPlayOnline"), OnPlayOnline, null);
         GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonBuyGold"),
             () => GveUI_DialogBuyGold.Create(DialogContext, null), null);
     }

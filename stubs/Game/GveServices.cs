@@ -1,7 +1,9 @@
-// Stand-in for the music player (GveMusic), analytics (GveAnalytics) and the network send of a match
-// (GvePhoton2): no sound and no network; each keeps what it was told so that it can be observed.
+// Stand-in for the music player (GveMusic), analytics (GveAnalytics) and the network layer of a match
+// (GvePhoton2): no sound; the first two keep what they were told so that they can be observed, the network
+// layer goes through the PhotonNetwork stand-in.
 using System.Collections.Generic;
 using Mk.Common.Json;
+using UnityEngine;
 
 public class GveMusic
 {
@@ -41,17 +43,35 @@ public static class GveAnalytics
     public static void Heartbeat() { NHeartbeats++; }
 }
 
-/// <summary>A match's messages to the other players, handed to the network on each flush.</summary>
-public class GvePhoton2
+/// <summary>
+/// The network layer of an online match: connects to PhotonNetwork, hands it the game core's messages on each flush,
+/// gives the core the others' messages and, while connected, ticks the core's messaging each frame. It disconnects
+/// once the match is over.
+/// </summary>
+public class GvePhoton2 : MonoBehaviour
 {
-    public readonly List<string> Pending = new List<string>();
-    public readonly List<string> Sent = new List<string>();
+    private readonly List<string> pending = new List<string>();
 
-    public void SendMessageToOthers(string message) { Pending.Add(message); }
+    public void SendMessageToOthers(string message) { pending.Add(message); }
 
     public void SendFlush()
     {
-        Sent.AddRange(Pending);
-        Pending.Clear();
+        pending.ForEach(PhotonNetwork.SendToOthers);
+        pending.Clear();
+    }
+
+    void Start() { PhotonNetwork.Connect(); }
+
+    void Update()
+    {
+        GveGame game = GveGame.GetGame();
+        if (game == null)
+        {
+            PhotonNetwork.Disconnect();
+            Destroy(gameObject);
+            return;
+        }
+        while (PhotonNetwork.Received.Count > 0) game.RealTimeMessaging.ReceiveMessage(PhotonNetwork.Received.Dequeue());
+        game.RealTimeMessaging.TickConnected();
     }
 }

@@ -105,6 +105,7 @@ namespace UnityEngine
             mouseHeld = mouseHeldBefore = escape = false;
             scroll = 0;
             Time.frameCount = 0;
+            PhotonNetwork.Disconnect();
         }
 
         private static IEnumerable<GameObject> DrawOrder()

@@ -75,7 +75,7 @@ namespace Mk.Common.Gamecore
         /// <summary>Milliseconds each turn took to run.</summary>
         public readonly MkSamplerInt ExecuteTurnTime = new MkSamplerInt(100);
 
-        /// <summary>Castle positions are world x and z, one per team. With vsAi, UpdateAIs plays every team but myClientNumber's.</summary>
+        /// <summary>Castle positions are world x and z, one per team. UpdateAIs plays every team but myClientNumber's; with vsAi TeamInfo marks them as the AI.</summary>
         public MkGame(MkDbGame gameInfo, int myClientNumber, MkAStar aStar, MkDropLocation[] dropLocations, MkVector2[] castlePositions, MkVector2[] castleObserverPositions,
             bool vsAi, Func<long> getGameTime, Action sendFlush, SendMessageToOthers sendMessageToOthers, IMkAIGameState aiGameState)
         {
@@ -93,8 +93,22 @@ namespace Mk.Common.Gamecore
             RealTimeMessaging = this;
         }
 
-        /// <summary>A client's team, entries of MkCharacter.Catalogue; the turn after every team is set adds the units.</summary>
-        public void SetTeam(int clientNumber, IEnumerable<IMkUnitStats> team) { chosenTeams[clientNumber] = team.Cast<MkCharacter>().ToList(); }
+        /// <summary>A client's team, entries of MkCharacter.Catalogue; the turn after every team is set adds the units. This client's team goes to the others.</summary>
+        public void SetTeam(int clientNumber, IEnumerable<IMkUnitStats> team)
+        {
+            chosenTeams[clientNumber] = team.Cast<MkCharacter>().ToList();
+            if (clientNumber == ClientNumber) sendMessageToOthers?.Invoke(TeamMessage(clientNumber, chosenTeams[clientNumber]));
+        }
+
+        /// <summary>The message that tells the others a client's team.</summary>
+        public static string TeamMessage(int clientNumber, IEnumerable<MkCharacter> team) => "Team " + clientNumber + " " + string.Join(" ", team);
+
+        /// <summary>A team message sets that client's team; the others' orders are not played, UpdateAIs plays their units.</summary>
+        void IMkRealTimeMessaging.ReceiveMessage(string message)
+        {
+            string[] words = message.Split(' ');
+            if (words[0] == "Team") chosenTeams[int.Parse(words[1])] = words.Skip(2).Select(name => MkCharacter.Catalogue.First(c => c.Name == name)).ToList();
+        }
 
         /// <summary>
         /// From the next turn the caster (a unit of this game) takes uiStateCount, which its snapshots report as
@@ -125,10 +139,10 @@ namespace Mk.Common.Gamecore
             commands.Add(t => { if (!caster.IsDead) Idle(caster); });
         }
 
-        /// <summary>Against the AI: each live AI unit without an order uses, at most every AIDecisionMs, its first ready ability that fits on the nearest live enemy.</summary>
+        /// <summary>Against the AI, and online for the others' units: each live unit of another team without an order uses, at most every AIDecisionMs, its first ready ability that fits on the nearest live enemy.</summary>
         public void UpdateAIs(long tRender)
         {
-            if (!vsAi || isOver) return;
+            if (isOver) return;
             long t = ActionReader.TTurnEnd;
             foreach (MkCharacter unit in units.Where(u => u.Team != ClientNumber && !u.IsDead && u.OrderAttack == null && tRender >= u.TNextAI).ToList())
             {

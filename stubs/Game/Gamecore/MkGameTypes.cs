@@ -8,7 +8,12 @@ namespace Mk.Common.Gamecore
 {
     public interface IMkAIGameState { }
 
-    public interface IMkRealTimeMessaging { void TickConnected(); }
+    public interface IMkRealTimeMessaging
+    {
+        void TickConnected();
+        /// <summary>A message from another client.</summary>
+        void ReceiveMessage(string message);
+    }
 
     public interface IMkUnitStats
     {
