@@ -863,9 +863,15 @@ public partial class GveGame : IMkAIGameState {
 	}
 
 	/// <summary>
-	/// Nothing to do: the human opponents are known from the slots since InitCombatUI.
+	/// The other clients' players that are not the AI are the human opponents.
 	/// </summary>
 	private void ExecuteTeamInfo(MkGameAction2TeamInfo action) {
+		humanOpponentUserIds.Clear();
+		for (int i= 0; i < action.UserIds.Length; i++) {
+			if (i != MyClientNumber && !action.IsAI[i]) {
+				humanOpponentUserIds.Add(action.UserIds[i]);
+			}
+		}
 	}
 
 	private void ExecuteDrops(MkGameAction2Drops action) {
