@@ -498,15 +498,45 @@ public partial class GveGame : IMkAIGameState {
         selectButtonLockIn.IsEnabled = CurrentSelectedTeamUnits.Count == NUnitsPerTeam;
     }
 
-    private bool IsTutorialDisableUnitSelect => false;
+    /// <summary>
+    /// In the tutorial nothing is taken before the first step's hint has shown; from then on units may
+    /// be selected and abilities triggered; the long press (stats panel) waits for the closing hint.
+    /// </summary>
+    private bool IsTutorialDisableUnitSelect => GameInfo.IsTutorial && priorTutorialCombatStep < 1;
 
-    private bool IsTutorialDisableLongPress => false;
+    private bool IsTutorialDisableLongPress => GameInfo.IsTutorial && priorTutorialCombatStep <= enemyTeamUnits.Count;
 
-    private bool IsTutorialDisableAbilityTrigger => false;
+    private bool IsTutorialDisableAbilityTrigger => IsTutorialDisableUnitSelect;
 
+    /// <summary>
+    /// TutorialFirstHintDelayMs after the combat starts, step 1 begins; step k marks the first live enemy
+    /// and asks to defeat it, and the step after the k-th dead enemy follows. After the last enemy the
+    /// marker clears and the closing hint shows. A step's hint that cannot show yet is tried again.
+    /// </summary>
     private void UpdateHintsAndTutorial(long tRender) {
-        if (!GameInfo.IsTutorial) {
+        if (!GameInfo.IsTutorial || !CharactersAreReady) {
             return;
+        }
+        if (!tutorialInitDone) {
+            tutorialInitDone = true;
+            tutorialTStartCombatStep = tRender;
+        }
+        int step = tutorialCombatStep, nEnemies = enemyTeamUnits.Count;
+        if (step == 0 ? tRender - tutorialTStartCombatStep >= TutorialFirstHintDelayMs : step <= nEnemies && TutorialCountDeadEnemies() >= step) {
+            TutorialNextStep();
+            tutorialTStartCombatStep = tRender;
+            step = tutorialCombatStep;
+        }
+        if (step == priorTutorialCombatStep || step == 0) {
+            return;
+        }
+        if (step > nEnemies) {
+            TutorialClearMarker();
+            dialogHint.TriggerHint(GveHint.TutorialCombat_Done);
+            priorTutorialCombatStep = step;
+        } else if (dialogHint.TriggerHint(GveHint.TutorialCombat_DefeatEnemy, () => TutorialCountDeadEnemies() >= step)) {
+            TutorialSetMarker(enemyTeamUnits.First(x => x.IsAlive).GridPosition, true);
+            priorTutorialCombatStep = step;
         }
     }
 }

@@ -487,6 +487,10 @@ public partial class GveGame : IMkAIGameState {
 			photon != null ? new MkGame.SendMessageToOthers(photon.SendMessageToOthers) : null,
 			this);
 		RealTimeMessaging= game.RealTimeMessaging;
+		// The tutorial's enemies stand at the even entries, the odd ones lie on the way between them.
+		if (gameInfo.IsTutorial) {
+			game.TutorialAI= tutorialAI= new MkAITutorial(tutorialBasicEnemyPositions.Where((p,i) => i % 2 == 0).ToList());
+		}
 
 		InitCombatUI();
 		InitTrackCamera(game.ClientNumber);

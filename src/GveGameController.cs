@@ -142,7 +142,20 @@ public class GveGameController : MonoBehaviour
     /// </summary>
     private void OnPlay()
     {
+        OnPlay(false);
+    }
+
+    /// <summary>
+    /// The tutorial is a match against the AI with TutorialNUnitsPerTeam units a team.
+    /// </summary>
+    private void OnPlay(bool isTutorial)
+    {
         MkDbGame gameInfo = new MkDbGame { GameId = ++lastGameId, TGameStart = MkLogin.GetServerTNow() };
+        if (isTutorial)
+        {
+            gameInfo.IsTutorial = true;
+            gameInfo.NUnitsPerTeam = gameInfo.NUnitsPerPlayer = GveGame.TutorialNUnitsPerTeam;
+        }
         gameInfo.Slots.Add(new MkDbGame.Slot { UserId = MkLogin.CurrentUser.UserId });
         gameInfo.Slots.Add(new MkDbGame.Slot());
         StartMatch(gameInfo, null);
@@ -191,6 +204,7 @@ public class GveGameController : MonoBehaviour
         panelLaunch.transform.SetParent(TopCanvas.transform, false);
         imageCloud = GveUtil.FindChildComponent<Image>(panelLaunch, "ImageCloud");
         GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonPlay"), OnPlay, null);
+        GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonTutorial"), () => OnPlay(true), null);
         GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonPlayOnline"), OnPlayOnline, null);
         GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonBuyGold"),
             () => GveUI_DialogBuyGold.Create(DialogContext, null), null);

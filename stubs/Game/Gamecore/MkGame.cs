@@ -70,6 +70,8 @@ namespace Mk.Common.Gamecore
         public readonly MkActionReader ActionReader = new MkActionReader();
         /// <summary>When set, gets every unit's grid position after each turn.</summary>
         public Action<MkAStarUnitPosition[]> debugUpdateUnitMovement;
+        /// <summary>When set, the other teams' units stand where it says and UpdateAIs leaves them passive.</summary>
+        public MkAITutorial TutorialAI;
         /// <summary>MkUtil.TimeElapsedMs when the last turn ran.</summary>
         public long TLastExecuteTurn { get; private set; }
         /// <summary>Milliseconds each turn took to run.</summary>
@@ -142,7 +144,7 @@ namespace Mk.Common.Gamecore
         /// <summary>Against the AI, and online for the others' units: each live unit of another team without an order uses, at most every AIDecisionMs, its first ready ability that fits on the nearest live enemy.</summary>
         public void UpdateAIs(long tRender)
         {
-            if (isOver) return;
+            if (isOver || TutorialAI != null) return;
             long t = ActionReader.TTurnEnd;
             foreach (MkCharacter unit in units.Where(u => u.Team != ClientNumber && !u.IsDead && u.OrderAttack == null && tRender >= u.TNextAI).ToList())
             {
@@ -192,7 +194,8 @@ namespace Mk.Common.Gamecore
                 List<MkCharacter> chosen = chosenTeams[team];
                 for (int k = 0; k < chosen.Count; k++)
                 {
-                    MkCharacter unit = chosen[k].NewUnit(new MkId(nextId++), team, castle + new Vector2(ahead, (k - (chosen.Count - 1) / 2f) * StartSpacing));
+                    MkCharacter unit = chosen[k].NewUnit(new MkId(nextId++), team, 
+                        TutorialAI != null && team != ClientNumber ? V(TutorialAI.Positions[k]) : castle + new Vector2(ahead, (k - (chosen.Count - 1) / 2f) * StartSpacing));
                     units.Add(unit);
                     Battle.Teams[team].Units.Add(unit);
                 }

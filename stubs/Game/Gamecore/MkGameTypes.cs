@@ -24,8 +24,12 @@ namespace Mk.Common.Gamecore
         long TFreeEnd { get; }
     }
 
-    /// <summary>The tutorial's scripted opponent; issue 9 fills it.</summary>
-    public class MkAITutorial { }
+    /// <summary>The tutorial's opponent: its units stand at Positions (grid), one each, and stay passive.</summary>
+    public class MkAITutorial
+    {
+        public readonly IList<MkVector2> Positions;
+        public MkAITutorial(IList<MkVector2> positions) { Positions = positions; }
+    }
 
     public sealed class MkId
     {

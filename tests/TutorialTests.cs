@@ -1,0 +1,73 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Mk.Common;
+using Mk.Common.Gamecore;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class TutorialTests : Host
+{
+    private readonly GveGame game;
+
+    public TutorialTests()
+    {
+        Click("TextButtonTutorial");
+        game = GveGame.GetGame();
+        Assert.Equal("Choose a unit here, then tap a slot to add it to your team.", Hint);
+        string[] team = { "Orc", "Warlock", "Ranger" };
+        for (int i = 0; i < team.Length; i++)
+        {
+            Click("ButtonChooser" + team[i]);
+            Click("ButtonUnit" + i);
+            if (i == 0)
+            {
+                Assert.StartsWith("These are your team's slots", Hint);
+                Click("TextButton");
+                Assert.StartsWith("Fill every slot", Hint);
+            }
+        }
+        Frames(2);
+        Assert.Null(Hint);
+        Click("TextButtonLockIn");
+        RunUntil(() => game.CharactersAreReady, 30);
+    }
+
+    private static string Hint => Find("TextHint")?.GetComponent<Text>().text;
+
+    private T Call<T>(string name) => (T)typeof(GveGame).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game, null);
+    private T Get<T>(string name) => (T)typeof(GveGame).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+    private bool Held(string what) => Call<bool>("get_IsTutorialDisable" + what);
+
+    private static void RunUntil(Func<bool> done, int maxFrames)
+    {
+        for (int i = 0; i < maxFrames && !done(); i++) StandIn.RunFrame();
+        Assert.True(done());
+    }
+
+    [Fact]
+    public void TutorialLeadsThroughTheFirstEnemysDeathToTheNextStep()
+    {
+        Assert.Equal(3, game.enemyTeamUnits.Count);
+        Frames(85);
+        Assert.Equal(0, Get<int>("tutorialCombatStep"));
+        Frames(10);
+        Assert.Equal(1, Get<int>("priorTutorialCombatStep"));
+        Assert.NotNull(Get<GveUI_TargetSpinner>("tutorialUITargetIndicator"));
+        Assert.StartsWith("Defeat the marked enemy", Hint);
+        GveCharacter first = game.enemyTeamUnits[0];
+        MkGame core = Get<MkGame>("game");
+        int frame = 0;
+        RunUntil(() =>
+        {
+            if (frame++ % 30 == 0)
+                foreach (GveCharacter unit in game.thisTeamUnits)
+                    core.SendTriggerAbility(unit.Character, unit.Character.Abilities.First(a => a.TargetType == MkAttackTargetType.Unit), 0, first.Character, first.GridPosition);
+            return first.IsDead;
+        }, 30 * 90);
+        Frames(2);
+        Assert.Equal(2, Get<int>("tutorialCombatStep"));
+        Assert.Equal(2, Get<int>("priorTutorialCombatStep"));
+    }
+}
