@@ -534,7 +534,7 @@ public partial class GveGame : IMkAIGameState {
             TutorialClearMarker();
             dialogHint.TriggerHint(GveHint.TutorialCombat_Done);
             priorTutorialCombatStep = step;
-        } else if (dialogHint.TriggerHint(GveHint.TutorialCombat_DefeatEnemy, () => TutorialCountDeadEnemies() >= step)) {
+        } else if (dialogHint.TriggerHint(GveHint.TutorialCombat_DefeatEnemy)) {
             TutorialSetMarker(enemyTeamUnits.First(x => x.IsAlive).GridPosition, true);
             priorTutorialCombatStep = step;
         }

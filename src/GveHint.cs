@@ -12,9 +12,9 @@ public class GveHint
     // Shown in every team select until a unit is on the team; the chooser and the slots stay usable.
     public static readonly GveHint TutorialTeamSelect_ChooseFirstUnit = new GveHint("TutorialTeamSelect_ChooseFirstUnit",
         "Choose a unit here, then tap a slot to add it to your team.") { HasHighlightTarget = true, IsOverlay = true, EnableHighlightInteraction = true, MaxNShows = 3 };
-    // Tutorial combat: one step per enemy, shown over the screen until it is defeated, then the end.
+    // Tutorial combat: one step per enemy, shown over the screen for a while, then the end.
     public static readonly GveHint TutorialCombat_DefeatEnemy = new GveHint("TutorialCombat_DefeatEnemy",
-        "Defeat the marked enemy: select your units and use their abilities on it.") { IsOverlay = true, MaxNShows = int.MaxValue };
+        "Defeat the marked enemy: select your units and use their abilities on it.") { IsOverlay = true, AutoCloseSeconds = 5, MaxNShows = int.MaxValue };
     public static readonly GveHint TutorialCombat_Done = new GveHint("TutorialCombat_Done",
         "Well done, every enemy is defeated. You are ready for a real match!") { ShowOK = true, MaxNShows = int.MaxValue };
     public static readonly GveHint UnitIsLocked = new GveHint("UnitIsLocked",

@@ -34,6 +34,7 @@ public class TutorialTests : Host
         RunUntil(() => game.CharactersAreReady, 30);
     }
 
+    private static bool ArrowShown => Find("Arrow").transform.GetChild(0).gameObject.activeSelf;
     private static string Hint => Find("TextHint")?.GetComponent<Text>().text;
 
     private T Call<T>(string name) => (T)typeof(GveGame).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game, null);
@@ -44,6 +45,39 @@ public class TutorialTests : Host
     {
         for (int i = 0; i < maxFrames && !done(); i++) StandIn.RunFrame();
         Assert.True(done());
+    }
+
+    private void Attack(GveCharacter enemy, Func<bool> until)
+    {
+        MkGame core = Get<MkGame>("game");
+        int frame = 0;
+        RunUntil(() =>
+        {
+            if (frame++ % 30 == 0)
+                foreach (GveCharacter unit in game.thisTeamUnits)
+                    core.SendTriggerAbility(unit.Character, unit.Character.Abilities.First(a => a.TargetType == MkAttackTargetType.Unit), 0, enemy.Character, enemy.GridPosition);
+            return until();
+        }, 30 * 90);
+    }
+
+    [Fact]
+    public void StepRules()
+    {
+        string[] inputs = { "UnitSelect", "LongPress", "AbilityTrigger" };
+        Assert.All(inputs, i => Assert.True(Held(i)));
+        game.GameInfo.IsTutorial = false;
+        Assert.All(inputs, i => Assert.False(Held(i)));
+        game.GameInfo.IsTutorial = true;
+        Frames(95);
+        Assert.Equal(new[] { false, true, false }, inputs.Select(Held));
+        Assert.True(Call<bool>("TutorialIsMarkerOnScreen"));
+        Assert.False(ArrowShown);
+        typeof(GveGame).GetMethod("TutorialSetMarker", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game, new object[] { new MkVector2(38, 0), true });
+        Frames(1);
+        Assert.False(Call<bool>("TutorialIsMarkerOnScreen"));
+        Assert.True(ArrowShown);
+        // Only the first enemy stands in sight of this team's castle.
+        Assert.Equal(new[] { 1, 0, 0 }, new[] { "VisibleLiveEnemies", "DeadEnemies", "DeadTeammates" }.Select(c => Call<int>("TutorialCount" + c)));
     }
 
     [Fact]
@@ -57,17 +91,11 @@ public class TutorialTests : Host
         Assert.NotNull(Get<GveUI_TargetSpinner>("tutorialUITargetIndicator"));
         Assert.StartsWith("Defeat the marked enemy", Hint);
         GveCharacter first = game.enemyTeamUnits[0];
-        MkGame core = Get<MkGame>("game");
-        int frame = 0;
-        RunUntil(() =>
-        {
-            if (frame++ % 30 == 0)
-                foreach (GveCharacter unit in game.thisTeamUnits)
-                    core.SendTriggerAbility(unit.Character, unit.Character.Abilities.First(a => a.TargetType == MkAttackTargetType.Unit), 0, first.Character, first.GridPosition);
-            return first.IsDead;
-        }, 30 * 90);
+        Attack(first, () => first.IsDead);
         Frames(2);
         Assert.Equal(2, Get<int>("tutorialCombatStep"));
         Assert.Equal(2, Get<int>("priorTutorialCombatStep"));
+        Assert.Equal(1, Call<int>("TutorialCountDeadEnemies"));
+        Assert.Equal(game.enemyTeamUnits[1].GridPosition, game.AStar.WorldToGrid(Get<GveUI_TargetSpinner>("tutorialUITargetIndicator").transform.position));
     }
 }
