@@ -37,7 +37,7 @@ public class TutorialTests : Host
     private static bool ArrowShown => Find("Arrow").transform.GetChild(0).gameObject.activeSelf;
     private static string Hint => Find("TextHint")?.GetComponent<Text>().text;
 
-    private T Call<T>(string name) => (T)typeof(GveGame).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game, null);
+    private T Call<T>(string name, params object[] args) => (T)typeof(GveGame).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game, args);
     private T Get<T>(string name) => (T)typeof(GveGame).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
     private bool Held(string what) => Call<bool>("get_IsTutorialDisable" + what);
 
@@ -45,19 +45,6 @@ public class TutorialTests : Host
     {
         for (int i = 0; i < maxFrames && !done(); i++) StandIn.RunFrame();
         Assert.True(done());
-    }
-
-    private void Attack(GveCharacter enemy, Func<bool> until)
-    {
-        MkGame core = Get<MkGame>("game");
-        int frame = 0;
-        RunUntil(() =>
-        {
-            if (frame++ % 30 == 0)
-                foreach (GveCharacter unit in game.thisTeamUnits)
-                    core.SendTriggerAbility(unit.Character, unit.Character.Abilities.First(a => a.TargetType == MkAttackTargetType.Unit), 0, enemy.Character, enemy.GridPosition);
-            return until();
-        }, 30 * 90);
     }
 
     [Fact]
@@ -72,7 +59,7 @@ public class TutorialTests : Host
         Assert.Equal(new[] { false, true, false }, inputs.Select(Held));
         Assert.True(Call<bool>("TutorialIsMarkerOnScreen"));
         Assert.False(ArrowShown);
-        typeof(GveGame).GetMethod("TutorialSetMarker", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game, new object[] { new MkVector2(38, 0), true });
+        Call<object>("TutorialSetMarker", new MkVector2(38, 0), true);
         Frames(1);
         Assert.False(Call<bool>("TutorialIsMarkerOnScreen"));
         Assert.True(ArrowShown);
@@ -91,7 +78,16 @@ public class TutorialTests : Host
         Assert.NotNull(Get<GveUI_TargetSpinner>("tutorialUITargetIndicator"));
         Assert.StartsWith("Defeat the marked enemy", Hint);
         GveCharacter first = game.enemyTeamUnits[0];
-        Attack(first, () => first.IsDead);
+        MkGame core = Get<MkGame>("game");
+        int frame = 0;
+        // This team's units attack it with their unit abilities, an order a second.
+        RunUntil(() =>
+        {
+            if (frame++ % 30 == 0)
+                foreach (MkCharacter unit in game.thisTeamUnits.Select(u => u.Character))
+                    core.SendTriggerAbility(unit, unit.Abilities.First(a => a.TargetType == MkAttackTargetType.Unit), 0, first.Character, default);
+            return first.IsDead;
+        }, 30 * 90);
         Frames(2);
         Assert.Equal(2, Get<int>("tutorialCombatStep"));
         Assert.Equal(2, Get<int>("priorTutorialCombatStep"));
