@@ -521,11 +521,18 @@ public partial class GveGame : IMkAIGameState {
             tutorialInitDone = true;
             tutorialTStartCombatStep = tRender;
         }
-        int step = tutorialCombatStep, nEnemies = enemyTeamUnits.Count;
-        if (step == 0 ? tRender - tutorialTStartCombatStep >= TutorialFirstHintDelayMs : step <= nEnemies && TutorialCountDeadEnemies() >= step) {
+        int nEnemies = enemyTeamUnits.Count;
+        if (tutorialCombatStep == 0 && tRender - tutorialTStartCombatStep >= TutorialFirstHintDelayMs) {
             TutorialNextStep();
-            tutorialTStartCombatStep = tRender;
-            step = tutorialCombatStep;
+        }
+        while (tutorialCombatStep > 0 && tutorialCombatStep <= nEnemies && TutorialCountDeadEnemies() >= tutorialCombatStep) {
+            TutorialNextStep();
+        }
+        int step = tutorialCombatStep;
+        GveCharacter enemy = enemyTeamUnits.FirstOrDefault(x => x.IsAlive);
+        // The marker follows the enemy of the step.
+        if (tutorialUITargetIndicator != null && enemy != null) {
+            tutorialUITargetIndicator.transform.position = enemy.transform.position + new Vector3(0, 0.1f, 0);
         }
         if (step == priorTutorialCombatStep || step == 0) {
             return;
@@ -535,7 +542,7 @@ public partial class GveGame : IMkAIGameState {
             dialogHint.TriggerHint(GveHint.TutorialCombat_Done);
             priorTutorialCombatStep = step;
         } else if (dialogHint.TriggerHint(GveHint.TutorialCombat_DefeatEnemy)) {
-            TutorialSetMarker(enemyTeamUnits.First(x => x.IsAlive).GridPosition, true);
+            TutorialSetMarker(enemy.GridPosition, true);
             priorTutorialCombatStep = step;
         }
     }

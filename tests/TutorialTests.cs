@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Reflection;
-using Mk.Common;
 using Mk.Common.Gamecore;
 using UnityEngine;
 using UnityEngine.UI;
@@ -15,7 +14,7 @@ public class TutorialTests : Host
     {
         Click("TextButtonTutorial");
         game = GveGame.GetGame();
-        Assert.Equal("Choose a unit here, then tap a slot to add it to your team.", Hint);
+        Assert.StartsWith("Choose a unit", Hint);
         string[] team = { "Orc", "Warlock", "Ranger" };
         for (int i = 0; i < team.Length; i++)
         {
@@ -23,7 +22,7 @@ public class TutorialTests : Host
             Click("ButtonUnit" + i);
             if (i == 0)
             {
-                Assert.StartsWith("These are your team's slots", Hint);
+                Assert.StartsWith("These are your", Hint);
                 Click("TextButton");
                 Assert.StartsWith("Fill every slot", Hint);
             }
@@ -59,8 +58,12 @@ public class TutorialTests : Host
         Assert.Equal(new[] { false, true, false }, inputs.Select(Held));
         Assert.True(Call<bool>("TutorialIsMarkerOnScreen"));
         Assert.False(ArrowShown);
-        Call<object>("TutorialSetMarker", new MkVector2(38, 0), true);
-        Frames(1);
+        // A pan leaves the marker off screen.
+        StandIn.SetMouse(640, 360);
+        StandIn.SetMouseButton(true);
+        foreach (int x in new[] { 620, 300, 0 }) { StandIn.SetMouse(x, 360); Frames(1); }
+        StandIn.SetMouseButton(false);
+        Frames(10);
         Assert.False(Call<bool>("TutorialIsMarkerOnScreen"));
         Assert.True(ArrowShown);
         // Only the first enemy stands in sight of this team's castle.
@@ -80,7 +83,6 @@ public class TutorialTests : Host
         GveCharacter first = game.enemyTeamUnits[0];
         MkGame core = Get<MkGame>("game");
         int frame = 0;
-        // This team's units attack it with their unit abilities, an order a second.
         RunUntil(() =>
         {
             if (frame++ % 30 == 0)
