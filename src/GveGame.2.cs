@@ -1152,8 +1152,8 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
     }
 
     /// <summary>
-    /// A release over the map casts the aimed ability at that point, in that direction or on the unit there;
-    /// over the UI, or with no unit for a unit ability, it cancels.
+    /// A release over the map casts the aimed ability at that point, in that direction or on the enemy unit
+    /// there; over the UI, or with no enemy for a unit ability, it cancels.
     /// </summary>
     void UIEndTargetingTouch()
     {
@@ -1162,7 +1162,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         {
             MkVector2 point = AStar.WorldToGrid(uiTargeting.TouchPosition.Value);
             MkVector2 from = GetGridPosition(attackButton.Character);
-            GveCharacter target = RayCastUnits(GveGameController.LayerUnitsTeammateMask | GveGameController.LayerUnitsEnemyMask, null);
+            GveCharacter target = RayCastUnits(GveGameController.LayerUnitsEnemyMask, null);
             MkAttackTargetType targetType = attackButton.Attack.TargetType;
             if (targetType != MkAttackTargetType.Unit || target != null)
             {

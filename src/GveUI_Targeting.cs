@@ -34,7 +34,7 @@ public class GveUI_Targeting : MonoBehaviour
 
     public bool CanTarget(GveCharacter unit)
     {
-        return attack != null && attack.TargetType == MkAttackTargetType.Unit && unit.IsAlive && unit != caster;
+        return attack != null && attack.TargetType == MkAttackTargetType.Unit && unit.IsAlive && unit.IsThisTeam != caster.IsThisTeam;
     }
 
     public void UITargetingStart(GveCharacter caster, MkAttack attack)
