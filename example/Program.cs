@@ -30,14 +30,7 @@ public static class Program
                         for (int i = int.Parse(a[1]); i > 0; i--) StandIn.RunFrame();
                         break;
                     case "click":
-                        GameObject target = StandIn.Find(a[1]);
-                        if (target == null) { Console.WriteLine("no active object " + a[1]); break; }
-                        Vector2 c = StandIn.Center(target);
-                        StandIn.SetMouse(c.x, c.y);
-                        StandIn.SetMouseButton(true);
-                        StandIn.RunFrame();
-                        StandIn.SetMouseButton(false);
-                        StandIn.RunFrame();
+                        if (!StandIn.Click(a[1])) Console.WriteLine("no active object " + a[1]);
                         break;
                     case "down":
                     case "move":

@@ -24,17 +24,7 @@ public abstract class Host
 
     protected static GameObject Find(string name) => StandIn.Find(name);
 
-    protected static void Click(string name)
-    {
-        GameObject target = StandIn.Find(name);
-        Assert.NotNull(target);
-        Vector2 c = StandIn.Center(target);
-        StandIn.SetMouse(c.x, c.y);
-        StandIn.SetMouseButton(true);
-        StandIn.RunFrame();
-        StandIn.SetMouseButton(false);
-        StandIn.RunFrame();
-    }
+    protected static void Click(string name) => Assert.True(StandIn.Click(name), "no active " + name);
 
     protected static void Back()
     {

@@ -48,7 +48,6 @@ namespace UnityEngine
         internal static readonly List<GameObject> all = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
         internal string view;
-        internal bool isPrefab;
         private bool active = true;
         public int layer;
         public Transform transform { get; private set; }
@@ -58,7 +57,6 @@ namespace UnityEngine
         internal GameObject(string name, bool ui, bool prefab)
         {
             this.name = name;
-            isPrefab = prefab;
             transform = ui ? new RectTransform() : new Transform();
             transform.gameObject = this;
             components.Add(transform);
@@ -340,11 +338,8 @@ namespace UnityEngine
     /// <summary>Time advances a fixed 1/30 s each frame, so runs are exact to the frame.</summary>
     public static class Time
     {
-        public const float FrameSeconds = 1f / 30f;
         public static int frameCount { get; internal set; }
         public static float time => frameCount / 30f;
-        public static float deltaTime => FrameSeconds;
-        public static float realtimeSinceStartup => time;
         public static double timeAsDouble => frameCount / 30.0;
         public static double realtimeSinceStartupAsDouble => timeAsDouble;
     }

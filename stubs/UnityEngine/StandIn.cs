@@ -119,6 +119,20 @@ namespace UnityEngine
         /// <summary>The topmost active UI object of that name, or null.</summary>
         public static GameObject Find(string name) => DrawOrder().LastOrDefault(g => g.name == name);
 
+        /// <summary>Presses for a frame and releases for a frame at the centre of the topmost active UI object of that name; false when there is none.</summary>
+        public static bool Click(string name)
+        {
+            GameObject target = Find(name);
+            if (target == null) return false;
+            Vector2 c = Center(target);
+            SetMouse(c.x, c.y);
+            SetMouseButton(true);
+            RunFrame();
+            SetMouseButton(false);
+            RunFrame();
+            return true;
+        }
+
         /// <summary>The centre of a UI object in screen pixels.</summary>
         public static Vector2 Center(GameObject g)
         {
