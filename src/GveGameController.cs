@@ -12,7 +12,6 @@ using UnityEngine.UI;
 // actions and the Back key
 public class GveGameController : MonoBehaviour
 {
-    private static readonly MkLog log = new MkLog(typeof(GveGameController));
     private const long CloudImageMs = 3000;
     private const int ExecuteGameCommandsMaxMs = 20;
 
@@ -138,15 +137,8 @@ public class GveGameController : MonoBehaviour
     }
 
     /// <summary>
-    /// A match against the AI: slot 0 is this user, slot 1 the AI.
-    /// </summary>
-    private void OnPlay()
-    {
-        OnPlay(false);
-    }
-
-    /// <summary>
-    /// The tutorial is a match against the AI with TutorialNUnitsPerTeam units a team.
+    /// A match against the AI: slot 0 is this user, slot 1 the AI. The tutorial has TutorialNUnitsPerTeam
+    /// units a team.
     /// </summary>
     private void OnPlay(bool isTutorial)
     {
@@ -203,7 +195,7 @@ public class GveGameController : MonoBehaviour
         panelLaunch = GetUIInstance("Panel/PanelLaunch");
         panelLaunch.transform.SetParent(TopCanvas.transform, false);
         imageCloud = GveUtil.FindChildComponent<Image>(panelLaunch, "ImageCloud");
-        GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonPlay"), OnPlay, null);
+        GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonPlay"), () => OnPlay(false), null);
         GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonTutorial"), () => OnPlay(true), null);
         GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonPlayOnline"), OnPlayOnline, null);
         GveUI_TextButton.InitInstance(GveUtil.FindGameObject(panelLaunch, "TextButtonBuyGold"),

@@ -35,7 +35,7 @@ public class GveUI_PanelCharacter : MonoBehaviour
     {
         if (IsVisible && character != null)
         {
-            GveUtil.FindComponent<Text>(gameObject, "TextStats").text = character.ToString();
+            GveUtil.FindComponent<Text>(gameObject, "TextStats").text = character.name + ": " + character.StatSnapshot;
         }
     }
 }
