@@ -1007,6 +1007,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         {
             GameObject dbgClock = GveGameController.GetUIInstance("Panel/PanelDbgClock");
             dbgClock.transform.SetParent(canvasObject.transform, false);
+            foreach (Graphic graphic in dbgClock.GetComponentsInChildren<Graphic>()) graphic.raycastTarget = false;
             dbgClockSync = dbgClock.GetComponent<GveUI_DbgClock>();
         }
 

@@ -63,4 +63,27 @@ public class OnlineTests : Host
         Assert.Null(Find("PanelOpponentInfo"));
         Assert.False(TextOf("TextNetwork").enabled);
     }
+
+    [Fact]
+    public void DebugClockPanelShowsBufferAndPingAndLetsTheSlotsUnderItTakeClicks()
+    {
+        GveGameController.DbgShowDbgStrings = true;
+        try
+        {
+            Play("TextButtonPlayOnline");
+            Click("ButtonChooserOrc");
+            Click("ButtonUnit0");
+            Click("ButtonChooserWarlock");
+            Click("ButtonUnit1");
+            Frames(2);
+            Assert.Equal("Orc", Find("ButtonUnit0").GetComponentInChildren<Text>().text);
+            Assert.Equal("Warlock", Find("ButtonUnit1").GetComponentInChildren<Text>().text);
+            Assert.Matches(@"^ *\d+ +\d+$", TextOf("TextBufferMs").text);
+            Assert.Equal(PhotonNetwork.GetPing().ToString(), TextOf("TextServerPingMs").text.Trim());
+        }
+        finally
+        {
+            GveGameController.DbgShowDbgStrings = false;
+        }
+    }
 }

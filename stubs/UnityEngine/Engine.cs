@@ -85,6 +85,8 @@ namespace UnityEngine
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.destroyed);
         public T GetComponentInChildren<T>() where T : Component =>
             GetComponent<T>() ?? transform.children.Select(c => c.gameObject.GetComponentInChildren<T>()).FirstOrDefault(c => c != null);
+        public T[] GetComponentsInChildren<T>() where T : Component =>
+            components.OfType<T>().Concat(transform.children.Where(c => c.gameObject.activeSelf).SelectMany(c => c.gameObject.GetComponentsInChildren<T>())).ToArray();
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
