@@ -771,10 +771,10 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         // Normalized to closer dimension.
         float errorScreenTarget = errorScreenTargetPixels / (float)Screen.height;
 
-        // The sine of half the vertical FOV gives the view's half-height per unit distance;
+        // The tangent of half the vertical FOV gives the view's half-height per unit distance;
         // doubled, it is the full height, then scaled by the error fraction and the camera's
         // target range.
-        float radiusMs01 = (float)Math.Sin(fovDegrees * Mathf.Deg2Rad / 2f);
+        float radiusMs01 = (float)Math.Tan(fovDegrees * Mathf.Deg2Rad / 2f);
         float radiusMs = radiusMs01 * 2.0f * errorScreenTarget;
         float tRange = UIGetCurrentCameraTargetRange();
         GlobalHitTestTouchErrorRadius = radiusMs * tRange;

@@ -12,7 +12,7 @@ using UnityEngine;
 public class GveUI_CloudSync
 {
     private const bool Verbose = false;
-    private const bool DestroyOldSprites = false;
+    private const bool DestroyOldSprites = true;
 
     private static readonly MkLog log = new MkLog(typeof(GveUI_CloudSync));
 
@@ -107,6 +107,18 @@ public class GveUI_CloudSync
 
     private void DestroyAllSprites()
     {
+        if (DestroyOldSprites)
+        {
+            // The cache owns its sprites and their textures, so they are destroyed with it.
+            foreach (Sprite sprite in Sprites)
+            {
+                if (sprite != null)
+                {
+                    UnityEngine.Object.Destroy(sprite.texture);
+                    UnityEngine.Object.Destroy(sprite);
+                }
+            }
+        }
         Sprites.Clear();
         // Restarting at zero keeps the invariant that the cache holds exactly the indexes below
         // its count.

@@ -745,6 +745,18 @@ public class GveUI_DialogHint : MonoBehaviour
     }
 
     /// <summary>
+    /// A panel destroyed with its canvas, without OnClose, unregisters OnBack as well.
+    /// </summary>
+    private void OnDestroy()
+    {
+        if (onBackController != null)
+        {
+            onBackController.OnBackHandlerRemove(OnBack);
+            onBackController = null;
+        }
+    }
+
+    /// <summary>
     /// One queued request: the hint, its optional highlight, its completion check and its close
     /// callback. IsClosed marks entries that CloseHint has already removed.
     /// </summary>

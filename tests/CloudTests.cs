@@ -44,7 +44,10 @@ public class CloudTests : Host
     {
         var sync = new GveUI_CloudSync(new MkCloudContent(Folder("rules1", "c.png", "a.png", "b.jpg")));
         Assert.Equal(new[] { "a", "b", "c", "a" }, new[] { Next(sync), Next(sync), Next(sync), Next(sync) });
+        Sprite cached = sync.CurrentSprite;
         sync.SetFilter(new[] { "b", "c." });
+        Frames(1);
+        Assert.True(cached == null && cached.texture == null);
         Assert.Equal(new[] { "b", "c", "b" }, new[] { Next(sync), Next(sync), Next(sync) });
         sync.SetFilter(new[] { "rules1" });
         Assert.Null(Next(sync));

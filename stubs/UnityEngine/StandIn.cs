@@ -83,6 +83,7 @@ namespace UnityEngine
                 foreach (Transform child in g.transform.children.ToList()) DestroyNow(child.gameObject);
                 g.transform.SetParent(null, false);
                 GameObject.all.Remove(g);
+                foreach (MonoBehaviour b in g.components.OfType<MonoBehaviour>().ToList()) b.SendMessage("OnDestroy");
                 foreach (Component c in g.components) c.destroyed = true;
                 g.destroyed = true;
             }
@@ -90,6 +91,10 @@ namespace UnityEngine
             {
                 c.gameObject.components.Remove(c);
                 c.destroyed = true;
+            }
+            else
+            {
+                o.destroyed = true;
             }
         }
 
