@@ -394,7 +394,7 @@ public partial class GveGame : IMkAIGameState {
                 return false;
             }
             var ability = character.StatSnapshot.Abilities[iAbility];
-            game.uiTargeting.ShowAbiilityDetail(character, ability);
+            game.uiTargeting.ShowAbilityDetail(character, ability);
             return false;
         }
 

@@ -508,7 +508,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         return trackCamera.GetCurrentCamera().CameraTargetRange;
     }
 
-    float UIGetCurrentCameraVerticalFOWMeters()
+    float UIGetCurrentCameraVerticalFOVMeters()
     {
         if (trackCamera == null) {
             throw new InvalidOperationException("UIGetCurrentCameraTargetRange with null targetCamera; was GetCamera() initialized?");
@@ -754,7 +754,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         GlobalCameraZoom = UIGetCurrentCameraZoom();
         // Global indicator quadratic zoom from 100% to 200%.
         IndicatorGlobalZoom = Mathf.Lerp(1.0f, 2.0f, GlobalCameraZoom * GlobalCameraZoom);
-        VerticalFOVMeters = UIGetCurrentCameraVerticalFOWMeters();
+        VerticalFOVMeters = UIGetCurrentCameraVerticalFOVMeters();
     }
 
     void UIUpdateHitTestGlobalZoom()

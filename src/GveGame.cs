@@ -426,7 +426,7 @@ public partial class GveGame : IMkAIGameState {
 	private const int TutorialFirstHintDelayMs= 3000;
 	private bool tutorialInitDone= false;
 
-	private MkDropLocation tutoralDropLocation;
+	private MkDropLocation tutorialDropLocation;
 
 	private int tutorialCombatStep= 0;
 
@@ -441,10 +441,10 @@ public partial class GveGame : IMkAIGameState {
 
 	private bool baseBoostHintShown= false;
 
-	private const string TutorialCataclymUnityName= "Cataclysm_Orc";
+	private const string TutorialCataclysmUnityName= "Cataclysm_Orc";
 	private const string TutorialDarkProtectionUnityName= "DarkProtection_DarkKnight";
 	private const string TutorialDarkSmashUnityName= "DarkSmash_DarkKnight";
-	private const string TutorialWarlordDirectionalAbilityUnityName= "FireStrike_Warlock";
+	private const string TutorialWarlockDirectionalAbilityUnityName= "FireStrike_Warlock";
 
 	private long tStashReady= -1;
 

@@ -39,7 +39,7 @@ public class GveUI_DialogHint : MonoBehaviour
     private Image TextHintBackground;
     private Text TextHint;
 
-    private GveUI_CheckboxButton CheckboxButtonDoNotShownAgain;
+    private GveUI_CheckboxButton CheckboxButtonDoNotShowAgain;
     private GveUI_TextButton TextButtonOK;
     
     private GveGameController onBackController;
@@ -132,7 +132,7 @@ public class GveUI_DialogHint : MonoBehaviour
         PanelDoNotShowAgain = GveUtil.FindChild(PanelControls, "PanelDoNotShowAgain");
 
         bool IsChecked = false;
-        CheckboxButtonDoNotShownAgain =
+        CheckboxButtonDoNotShowAgain =
             GveUI_CheckboxButton.InitInstance(GveUtil.FindChild(PanelDoNotShowAgain, "CheckboxButtonDoNotShowAgain"),
                                               IsChecked: IsChecked,
                                               OnButtonSet: OnClickCheckbox,
@@ -424,7 +424,7 @@ public class GveUI_DialogHint : MonoBehaviour
             bool IsCurrentUIHint = currentUIHint == hintToClose && hintToClose.Hint.ShowDoNotShowAgain;
             Mk.Common.Json.MkHints.IncrementNShown(hintToClose.Hint.Tag,
                                                    IsCurrentUIHint,
-                                                   CheckboxButtonDoNotShownAgain.IsChecked);
+                                                   CheckboxButtonDoNotShowAgain.IsChecked);
             // OnClosed runs after the hint has left the queue and its count has been stored, so a
             // callback that triggers a new hint sees the updated state. It also runs while the
             // lock is held.
@@ -704,7 +704,7 @@ public class GveUI_DialogHint : MonoBehaviour
                 // reaches the limit. For example, with MaxNShows = 3 and NShown = 2, 2 + 1 >= 3
                 // ticks it. The value is set only for a new hint, so the user's own click is not
                 // overwritten on later frames.
-                CheckboxButtonDoNotShownAgain.IsChecked = hintDbState.DoNotShownAgain || hintDbState.NShown + 1 >= hintToShow.Hint.MaxNShows;
+                CheckboxButtonDoNotShowAgain.IsChecked = hintDbState.DoNotShownAgain || hintDbState.NShown + 1 >= hintToShow.Hint.MaxNShows;
                 tElapsedCurrentUIHintShown = MkUtil.TimeElapsedMs;
             }
             TextHint.text = hintToShow.Hint.Text.V;

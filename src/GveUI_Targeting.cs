@@ -77,7 +77,7 @@ public class GveUI_Targeting : MonoBehaviour
         }
     }
 
-    public void ShowAbiilityDetail(GveCharacter character, MkAbilitySnapshot ability)
+    public void ShowAbilityDetail(GveCharacter character, MkAbilitySnapshot ability)
     {
         textDetail.text = character.name + ": " + ability.Attack;
         textDetail.gameObject.SetActive(true);
