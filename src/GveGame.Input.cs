@@ -105,7 +105,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
             long tElapsedGame = tRender - clockSync.TRenderStartGame;
             // Selection time grows with team size: 90 s for up to 3 units per team plus 20 s for
             // each extra unit, e.g. 5 units gives 90 + 40 = 130 s.
-            int secTotalSelection = 90 + 20 * Math.Max(0, NUnitsPerTeam - 3);
+            int secTotalSelection = 90 + 20 * Math.Max(0, NUnitsPerTeam - DefaultTeamSize);
             long tRemainingGame = secTotalSelection * 1000L - tElapsedGame;
             // Selection is closed once the deadline passes, and this keeps being called on each
             // refresh while the countdown text still exists.
@@ -405,7 +405,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
             Vector3 toLookAt = AStar.GridToWorld(gridTarget);
             manualCamera.SetLookAtPosition(toLookAt);
             // Eases to the minimap point over 0.4 s instead of cutting.
-            trackCamera.BlendToCamera(manualCamera, 0.4f, MkEase.EaseStyle.QuadEaseInOut);
+            trackCamera.BlendToCamera(manualCamera, CameraBlendTimeStartMiniMapPan, MkEase.EaseStyle.QuadEaseInOut);
             break;
 
             default:
@@ -565,7 +565,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         }
 
         // Velocity is estimated from the recent samples over at least VelocitySampleMinDurationMs.
-        Vector2 pixelMoveVelocity = mouseVelocitySample.GetVelocity(MkUtil.TimeElapsedMs, VelocitySampleMinDurationMs, 50);
+        Vector2 pixelMoveVelocity = mouseVelocitySample.GetVelocity(MkUtil.TimeElapsedMs, VelocitySampleMinDurationMs, VelocitySamplePreferredDurationMs);
         if (pixelMoveVelocity.Equals(Vector2.zero)) {
             return false;
         }
@@ -753,7 +753,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
     {
         GlobalCameraZoom = UIGetCurrentCameraZoom();
         // Global indicator quadratic zoom from 100% to 200%.
-        IndicatorGlobalZoom = Mathf.Lerp(1.0f, 2.0f, GlobalCameraZoom * GlobalCameraZoom);
+        IndicatorGlobalZoom = Mathf.Lerp(MinTargetingIndicatorZoom, MaxTargetingIndicatorZoom, GlobalCameraZoom * GlobalCameraZoom);
         VerticalFOVMeters = UIGetCurrentCameraVerticalFOVMeters();
     }
 

@@ -17,7 +17,7 @@ public class GveUI_DialogHint : MonoBehaviour
     private static readonly MkLog log = new MkLog(typeof(GveUI_DialogHint));
     private static readonly Vector3 SkipButtonScale = new Vector3(0.8f, 0.8f, 0.8f);
 
-    private const float MaxHintInfoWidth = 1066.5f;     // LikeHD720
+    private const float MaxHintInfoWidth = GveUI_Dialog.Context.DefaultCanvasScalerWidth_4_3;
     private const bool Verbose = true;                  // SHIP
     private const bool VerboseTrigger = false;          // SHIP
     
