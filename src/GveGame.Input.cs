@@ -12,7 +12,7 @@ using Mk.Common.ThreeD;
 using UnityEngine.UI;
 
 
-public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
+public partial class GveGame : IMkAIGameState
 {
     void TriggerAbility(
         GveUI_AttackButton attackButton,
@@ -587,8 +587,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         // Vertical speed is doubled only for this test, so vertical drags fling more easily; the
         // stored velocity is unchanged.
         Vector2 adjustedVelocity = new Vector2(panDeltaVelocity.x, panDeltaVelocity.y * YBias);
-        bool isFling = adjustedVelocity.sqrMagnitude >= MinFlingSpeed * MinFlingSpeed;
-        return isFling;
+        return adjustedVelocity.sqrMagnitude >= MinFlingSpeed * MinFlingSpeed;
     }
 
     /// <summary>
@@ -597,8 +596,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
     /// </summary>
     float ScaleMouseToPanDelta()
     {
-        float scale = 1 / Math.Min(GetScreenDPI() * 3, ((float)Screen.width) * TeamSelectionUnitListButtonScale);
-        return scale;
+        return 1 / Math.Min(GetScreenDPI() * 3, Screen.width * TeamSelectionUnitListButtonScale);
     }
 
     /**
@@ -688,8 +686,6 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         }
 
         bool isTargeting = IsModeTargeting(currentUIMode);
-        GveCamera.GveCam curCamera = trackCamera.GetCurrentCamera();
-        // The camera is read but unused; the zoom comes from UIGetCurrentCameraZoom.
         currentUIMode = isTargeting ? UIMode.TargetingZoom : UIMode.Zoom;
 
         Touch t0 = Input.GetTouch(0);
@@ -769,7 +765,7 @@ public partial class GveGame : Mk.Common.Gamecore.IMkAIGameState
         // Inches target
         float errorScreenTargetPixels = GetScreenDPI() * HitTestScreenTouchErrorInches;
         // Normalized to closer dimension.
-        float errorScreenTarget = errorScreenTargetPixels / (float)Screen.height;
+        float errorScreenTarget = errorScreenTargetPixels / Screen.height;
 
         // The tangent of half the vertical FOV gives the view's half-height per unit distance;
         // doubled, it is the full height, then scaled by the error fraction and the camera's

@@ -133,11 +133,8 @@ public class GveUI_CloudSync
             // Size is a placeholder; LoadImage replaces it with the decoded image's size.
             Texture2D tex = new Texture2D(2, 2);
             tex.filterMode = FilterMode.Bilinear;
-            long t = MkUtil.TimeElapsedMs;
             tex.LoadImage(arrayImage);
-            long t2 = MkUtil.TimeElapsedMs;
             tex.Compress(true);
-            long t3 = MkUtil.TimeElapsedMs;
 
             tex.name = System.IO.Path.GetFileNameWithoutExtension(filepath);
             return tex;

@@ -131,10 +131,9 @@ public class GveUI_DialogHint : MonoBehaviour
         PanelControls = GveUtil.FindChild(RTPanelHint.gameObject, "PanelControls");
         PanelDoNotShowAgain = GveUtil.FindChild(PanelControls, "PanelDoNotShowAgain");
 
-        bool IsChecked = false;
         CheckboxButtonDoNotShowAgain =
             GveUI_CheckboxButton.InitInstance(GveUtil.FindChild(PanelDoNotShowAgain, "CheckboxButtonDoNotShowAgain"),
-                                              IsChecked: IsChecked,
+                                              IsChecked: false,
                                               OnButtonSet: OnClickCheckbox,
                                               Flags: null);
         TextButtonOK = GveUI_TextButton.InitInstance(
